@@ -574,7 +574,7 @@ namespace TORVINIA.MailCarrier.AuxLib
 				domainId = (Guid)row["dm_id"];
 				domainName = (string)row["dm_name"];
 				Mcsp.DomainFlag fDomain = (Mcsp.DomainFlag)McspUtil.IsNull(row["dm_flag"], 0);
-				sync = (((int)fDomain & (int)Mcsp.DomainFlag.LdapSyncPrivate) > 0);
+				sync = (((int)fDomain & (int)Mcsp.DomainFlag.PublishPrivateContacts) > 0);
 				userId = (string) row["du_userid"];
 				rval = true;
 			}
@@ -596,7 +596,7 @@ namespace TORVINIA.MailCarrier.AuxLib
 				domainId = (Guid)row["dm_id"];
 				domainName = (string)row["dm_name"];
 				Mcsp.DomainFlag flag = (Mcsp.DomainFlag)McspUtil.IsNull(row["dm_flag"], 0);
-				sync = (((int)flag & (int)Mcsp.DomainFlag.LdapSyncShare) > 0);
+				sync = (((int)flag & (int)Mcsp.DomainFlag.PublishShareContacts) > 0);
 				addrbookId = (Guid) row["ab_id"];
 				rval = true;
 			}
@@ -644,8 +644,8 @@ namespace TORVINIA.MailCarrier.AuxLib
 					DataRow row = ds.Tables[0].Rows[0];
 					_domainName = (string)row["dm_name"];
 					Mcsp.DomainFlag flag = (Mcsp.DomainFlag)McspUtil.IsNull(row["dm_flag"], 0);
-					_syncPrivate = (((int)flag & (int)Mcsp.DomainFlag.LdapSyncPrivate) > 0);
-					_syncShare = (((int)flag & (int)Mcsp.DomainFlag.LdapSyncShare) > 0);
+					_syncPrivate = (((int)flag & (int)Mcsp.DomainFlag.PublishPrivateContacts) > 0);
+					_syncShare = (((int)flag & (int)Mcsp.DomainFlag.PublishShareContacts) > 0);
 				}
 			}
 		}

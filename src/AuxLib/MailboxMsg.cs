@@ -288,7 +288,7 @@ namespace TORVINIA.MailCarrier.AuxLib
                 try
                 {
                     conn.Open();
-                    SenderQueueFlag sqFlag = (masterAddr != "") ? SenderQueueFlag.SQF_Master : SenderQueueFlag.SQF_None;
+                    SenderQueueFlag sqFlag = (masterAddr != "") ? SenderQueueFlag.Master : SenderQueueFlag.None;
                     Mcsp.McSmtpsMsgQueueInsert(conn, null, smtpsServerId, fgId, msgId, fromAddr, toAddr, masterAddr, schedule, (int)sqFlag);
                     returnVal = true;
                 }
@@ -322,7 +322,7 @@ namespace TORVINIA.MailCarrier.AuxLib
                 try
                 {
                     conn.Open();
-                    SenderQueueFlag sqFlag = (masterAddr != "") ? SenderQueueFlag.SQF_Master : SenderQueueFlag.SQF_None;
+                    SenderQueueFlag sqFlag = (masterAddr != "") ? SenderQueueFlag.Master : SenderQueueFlag.None;
                     Mcsp.McSmtpsMsgReserveInsert(conn, null, smtpsServerId, fgId, rrGroupId, msgId, fromAddr, toAddr, masterAddr, schedule, (int)sqFlag);
                     returnVal = true;
                 }

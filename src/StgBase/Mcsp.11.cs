@@ -9,7 +9,7 @@ namespace TORVINIA.MailCarrier.StgBase
 	using TORVINIA.MailCarrier.WebSDK;
 	
 	
-	public class Mcsp
+	public partial class Mcsp
 	{
 		
 		#region McRsOrganizationSelectById

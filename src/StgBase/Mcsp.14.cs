@@ -215,6 +215,18 @@ namespace TORVINIA.MailCarrier.StgBase
             BoardCommentMail = 0x00000080
         }
 
+        public enum SyncEventType
+        {
+            Add = 1,
+            Modify = 2
+        }
+
+        public enum AsSyncFromType
+        {
+            FromCalApp = 1,
+            FromCalRecur = 2
+        }
+
         public enum UserBlackListType
         {
             WhiteList = 0,
@@ -370,7 +382,8 @@ namespace TORVINIA.MailCarrier.StgBase
             None = 0,
             ReturnMail = 0x00000001,
             NoRetry = 0x00000002,
-            NoOutbound = 0x00000004
+            NoOutbound = 0x00000004,
+            Master = 0x00000008
         }
 
         [Flags]

@@ -3,7 +3,7 @@ using System.Data.SqlClient;
 
 namespace TORVINIA.MailCarrier.StgBase
 {
-    public class Mcsp
+    public partial class Mcsp
     {
         [Flags]
         public enum WpuServiceType

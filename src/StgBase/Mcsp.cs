@@ -10,7 +10,7 @@ namespace TORVINIA.MailCarrier.StgBase
 	/// <summary>
 	///Mcsp 
 	/// </summary>
-	public class Mcsp
+	public partial class Mcsp
 	{
 		public const string SA_ACCOUNT = "sa";		
 		public const string DEFAULT_SMTPS_ID = "635EC8F7-7E34-4AD2-8D0C-C2D2737C244B";

@@ -1,8 +1,72 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Diagnostics;
+using System.Reflection;
 namespace TORVINIA.MailCarrier.StgBase
 {
+	/// <summary>
+	/// Builds the SqlCommand of a [SqlCommandMethod] wrapper from the wrapper's own signature.
+	/// </summary>
+	public static class SqlCommandGenerator
+	{
+		/// <summary>
+		/// Creates the command for method (or, where method is null, for the nearest calling frame that
+		/// carries [SqlCommandMethod]): its name is the command text, and each parameter not marked
+		/// [NonCommandParameter] becomes "@" + name with the next of values; ref and out parameters are
+		/// InputOutput and Output, [SqlParameter(n)] gives the size, and null is sent as DBNull.
+		/// </summary>
+		public static SqlCommand GenerateCommand(SqlConnection connection, MethodBase method, params object[] values)
+		{
+			if (method == null)
+			{
+				foreach (StackFrame frame in new StackTrace(1, false).GetFrames())
+				{
+					method = frame.GetMethod();
+					if (method.IsDefined(typeof(SqlCommandMethodAttribute), false))
+						break;
+				}
+			}
+			SqlCommandMethodAttribute commandAttr = (SqlCommandMethodAttribute)Attribute.GetCustomAttribute(method, typeof(SqlCommandMethodAttribute));
+			SqlCommand command = new SqlCommand(commandAttr.CommandText.Length > 0 ? commandAttr.CommandText : method.Name, connection);
+			command.CommandType = commandAttr.CommandType;
+			int i = 0;
+			foreach (ParameterInfo paramInfo in method.GetParameters())
+			{
+				if (paramInfo.IsDefined(typeof(NonCommandParameterAttribute), false))
+					continue;
+				object value = values[i++];
+				SqlParameter param = new SqlParameter("@" + paramInfo.Name, value ?? DBNull.Value);
+				if (paramInfo.ParameterType.IsByRef)
+					param.Direction = paramInfo.IsOut ? ParameterDirection.Output : ParameterDirection.InputOutput;
+				SqlParameterAttribute sizeAttr = (SqlParameterAttribute)Attribute.GetCustomAttribute(paramInfo, typeof(SqlParameterAttribute));
+				if (sizeAttr != null)
+					param.Size = sizeAttr.Size;
+				command.Parameters.Add(param);
+			}
+			return command;
+		}
+	}
+
+	/// <summary>
+	/// Gives the size of the SqlParameter that SqlCommandGenerator makes of a method parameter.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Parameter)]
+	public sealed class SqlParameterAttribute : Attribute
+	{
+		private int _size;
+
+		public SqlParameterAttribute(int size)
+		{
+			_size = size;
+		}
+
+		public int Size
+		{
+			get { return _size; }
+		}
+	}
+
 	/// <summary>
 	/// Indicates that a method parameter should not be added to the generated SqlCommand.
 	/// </summary>

@@ -12,7 +12,7 @@ using TORVINIA.MailCarrier;
 using TORVINIA.MailCarrier.StgBase;
 using TORVINIA.MailCarrier.AuxLib;
 using TORVINIA.MailCarrier.AuxNet;
-using TORVINIA.MailCarrier.MailCarrier.Website.Core;
+using DomainUser = TORVINIA.MailCarrier.WebSDK.User.DomainUser;
 using TORVINIA.MailCarrier.WebSDK.User;
 
 namespace TORVINIA.MailCarrier.WebSDK.Approval 

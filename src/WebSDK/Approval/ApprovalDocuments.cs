@@ -10,6 +10,7 @@ using TORVINIA.MailCarrier.WebSDK.Personal;
 using TORVINIA.MailCarrier.WebSDK.User;
 using TORVINIA.MailCarrier.WebSDK.Contact;
 using TORVINIA.MailCarrier.AuxLib;
+using DomainUser = TORVINIA.MailCarrier.WebSDK.User.DomainUser;
 using System.Timers;
 using System.Web.UI;
 

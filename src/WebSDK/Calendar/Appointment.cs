@@ -34,7 +34,8 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
             /// Marks one removed occurrence of a recurrence. The row is kept with this bit set, not
             /// deleted.
             /// </summary>
-            RecurExceptionRemove = 0x00000020
+            RecurExceptionRemove = 0x00000020,
+            DateRange = 0x00000040
         }
 
         public enum BusyStatusType

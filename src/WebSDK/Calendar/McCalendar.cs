@@ -203,7 +203,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
                         // A row flagged as an exception appointment only hides its occurrence and
                         // is not listed itself. Other rows with an exception time are listed and
                         // still hide the occurrence they replace.
-                        if ((app.Type & Appointment.AppointmentType.IsExceptionAppointment) > 0)
+                        if ((app.Type & Appointment.AppointmentType.RecurExceptionRemove) > 0)
                         {
                             continue;
                         }

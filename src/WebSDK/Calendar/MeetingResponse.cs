@@ -58,7 +58,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
                 }
 
                 UpdateAttendeeAppointmentLink(conn, oldAppId, newAppId);
-                UpdateAllRelatedAttendeeInfo(conn, ical.UID, _domainUserEmail, accepted ? Attendee.AttendeeStatus.Accepted : Attendee.AttendeeStatus.Tentitive);
+                UpdateAllRelatedAttendeeInfo(conn, ical.UID, _domainUserEmail, accepted ? Attendee.AttendeeStatus.Accept : Attendee.AttendeeStatus.Tentative);
                 SetAttendeePartStat(ical, _domainUserEmail, accepted ? iAttendee.iPartStat.Accepted : iAttendee.iPartStat.Tentitive);
                 if (!accepted)
                 {
@@ -139,7 +139,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
             app.OrganizerEmail = ical.OrganizerEmail;
             app.OrganizerName = ical.OrganizerName;
             app.MeetingStatus = Appointment.MeetingStatusType.MeetingReceived;
-            app.BusyStatus = accepted ? Appointment.BusyStatusType.Busy : Appointment.BusyStatusType.Tentitive;
+            app.BusyStatus = accepted ? Appointment.BusyStatusType.Busy : Appointment.BusyStatusType.Tentative;
 
             foreach (iAttendee attendee in ical.Attendees)
             {
@@ -173,7 +173,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
             app.OrganizerEmail = ical.OrganizerEmail;
             app.OrganizerName = ical.OrganizerName;
             app.MeetingStatus = Appointment.MeetingStatusType.MeetingReceived;
-            app.BusyStatus = accepted ? Appointment.BusyStatusType.Busy : Appointment.BusyStatusType.Tentitive;
+            app.BusyStatus = accepted ? Appointment.BusyStatusType.Busy : Appointment.BusyStatusType.Tentative;
 
             foreach (iAttendee attendee in ical.Attendees)
             {
@@ -349,7 +349,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
             try
             {
                 conn.Open();
-                Mcsp.McCalendarAttendeeUpdateStatus(conn, (string)null, uid, email, (int)status);
+                Mcsp.McCalendarAttendeeUpdateStatus(conn, null, uid, email, (int)status);
             }
             finally
             {

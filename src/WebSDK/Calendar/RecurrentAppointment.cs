@@ -277,9 +277,9 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
         /// </summary>
         public bool IsOriginMeetingRequest
         {
-            // True when the MeetingOriginRequest bit is set in Type, whatever other bits are also
+            // True when the MeetingRequest bit is set in Type, whatever other bits are also
             // set.
-            get { return ((_appType & Appointment.AppointmentType.MeetingOriginRequest) > 0); }
+            get { return ((_appType & Appointment.AppointmentType.MeetingRequest) > 0); }
         }
 
         private Appointment.BusyStatusType _busyStatus = Appointment.BusyStatusType.Busy;
@@ -418,7 +418,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
             if (!Load()) return false;
 
             // キャンセル通知
-            if ((Type & Appointment.AppointmentType.MeetingOriginRequest) > 0 && DateTime.Now < this.BeginTime)
+            if ((Type & Appointment.AppointmentType.MeetingRequest) > 0 && DateTime.Now < this.BeginTime)
             {
                 // A cancellation goes out only for the organizer's own series, and only while its
                 // first occurrence is still in the future by local time. The one connection is
@@ -587,7 +587,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
                                 // Clears the origin flag, so the copy is not treated as an
                                 // organizer's series and updating it does not spread to further
                                 // copies.
-                                addAppoint.Type = this._appType & ~Appointment.AppointmentType.MeetingOriginRequest;
+                                addAppoint.Type = this._appType & ~Appointment.AppointmentType.MeetingRequest;
                                 addAppoint.AlertMinute = this._alertMinute;
                                 addAppoint.UID = origin.UID;
 

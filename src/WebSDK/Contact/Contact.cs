@@ -483,8 +483,6 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
 					"",
 					"",
 					"",
-					"",
-					"",
 					_memo,
 					SqlString.Null,
 					SqlString.Null,

@@ -4,7 +4,6 @@ using System.Data;
 
 using System.Data.SqlClient;
 using TORVINIA.MailCarrier.StgBase;
-using TORVINIA.MailCarrier.WebSDK.Internal;
 using System.Linq;
 using OrgzNodeType = TORVINIA.MailCarrier.StgBase.Mcsp.OrgzNodeType;
 

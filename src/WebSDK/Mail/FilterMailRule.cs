@@ -51,17 +51,17 @@ namespace TORVINIA.MailCarrier.WebSDK.Mail {
 					foreach(MailRule rule in rules) {
 						targets.Clear();
 						// target 생성
-						if((rule.CompareField & MailRule.CompareFieldType.FromAddress) > 0) {
+						if((rule.CompareField & MailRule.CompareFieldType.From) > 0) {
 							targets.Add(msg.FromName);
 							targets.Add(msg.FromAddress);
 						}
-						else if((rule.CompareField & MailRule.CompareFieldType.ToAddress) > 0) {
+						else if((rule.CompareField & MailRule.CompareFieldType.To) > 0) {
 							foreach(Recipient rep in msg.To) {
 								targets.Add(rep.Name);
 								targets.Add(rep.Address);
 							}
 						}
-						else if((rule.CompareField & MailRule.CompareFieldType.CcAddress) > 0) {
+						else if((rule.CompareField & MailRule.CompareFieldType.Cc) > 0) {
 							foreach(Recipient rep in msg.Cc) {
 								targets.Add(rep.Name);
 								targets.Add(rep.Address);
@@ -80,7 +80,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Mail {
 								targets.Add(msg.TextBody);
 							}
 						}
-						else if((rule.CompareField & MailRule.CompareFieldType.Attachment) > 0) {
+						else if((rule.CompareField & MailRule.CompareFieldType.Attach) > 0) {
 							foreach(Attachment atmt in msg.Attachments) {
 								targets.Add(atmt.FileName);
 							}

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using TORVINIA.MailCarrier.StgBase;
 using TORVINIA.MailCarrier.AuxNet;
 using TORVINIA.MailCarrier.AuxLib;
+using DomainUser = TORVINIA.MailCarrier.WebSDK.User.DomainUser;
 using TORVINIA.MailCarrier.WebSDK.User;
 using TORVINIA.MailCarrier.WebSDK.Mail;
 

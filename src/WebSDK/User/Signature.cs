@@ -83,7 +83,7 @@ namespace TORVINIA.MailCarrier.WebSDK.User
                 if (GlobalConfig.SchemaVersion >= 732)
                 {
                     Mcsp.McDomainUserUpdateFlag(conn, null, this._domainUserId, 
-                                                Mcsp.UserEtcFlag.RplFwdSignature, this._apply4Reply);
+                                                (int)Mcsp.UserEtcFlag.AddSignReplyFwd, this._apply4Reply);
                 }
 			}
 			finally {
@@ -106,7 +106,7 @@ namespace TORVINIA.MailCarrier.WebSDK.User
                     // Text and HTML go as SqlString.Null, so the bodies held in this object are
                     // never sent by this method.
                     Mcsp.McDomainUserUpdateSignature(conn, null, this._domainUserId, this._apply, SqlString.Null, SqlString.Null);
-                    Mcsp.McDomainUserUpdateFlag(conn, null, this._domainUserId, Mcsp.UserEtcFlag.RplFwdSignature, this._apply4Reply);
+                    Mcsp.McDomainUserUpdateFlag(conn, null, this._domainUserId, (int)Mcsp.UserEtcFlag.AddSignReplyFwd, this._apply4Reply);
                 }
                 finally
                 {
@@ -134,7 +134,7 @@ namespace TORVINIA.MailCarrier.WebSDK.User
                     {
                         // A null du_etcflag counts as no flags set.
                         Mcsp.UserEtcFlag etcFlag = (Mcsp.UserEtcFlag)McspUtil.IsNull(dr["du_etcflag"], 0);
-                        this._apply4Reply = ((etcFlag & Mcsp.UserEtcFlag.RplFwdSignature) > 0);
+                        this._apply4Reply = ((etcFlag & Mcsp.UserEtcFlag.AddSignReplyFwd) > 0);
                     }
 				}
 			}
