@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Builds the SDK and its tests, runs the tests under Mono with xunit's console runner and
+# prints "tests: N passed, N failed, N skipped".
+set -uo pipefail
+cd "$(dirname "$0")/.."
+dotnet build tests/MailCarrier.Tests -nologo -v q || exit 1
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+out=$(mktemp)
+mono "$runner" tests/MailCarrier.Tests/bin/Debug/net48/MailCarrier.Tests.dll "$@" | tee "$out"
+rc=${PIPESTATUS[0]}
+sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p' "$out" |
+	while read -r total errors failed skipped; do
+		echo "tests: $((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
+	done
+rm -f "$out"
+exit "$rc"
