@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
-# Builds the SDK and its tests, runs the tests under Mono with xunit's console runner and
-# prints "tests: N passed, N failed, N skipped".
+# Builds the SDK and its tests, starts the servers they need (servers.sh), runs the tests under
+# Mono with xunit's console runner, stops the servers and prints "tests: N passed, N failed, N skipped".
 set -uo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/MailCarrier.Tests -nologo -v q || exit 1
+bash servers.sh start || exit 1
+trap 'bash servers.sh stop' EXIT
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 out=$(mktemp)
 mono "$runner" tests/MailCarrier.Tests/bin/Debug/net48/MailCarrier.Tests.dll "$@" | tee "$out"
