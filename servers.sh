@@ -8,6 +8,7 @@ cd "$(dirname "$0")"
 run="${SERVERS_DIR:-/tmp/mailcarrier-servers}"
 pgport="${PG_PORT:-55432}"
 sqlport="${SQLSERVER_PORT:-14330}"
+export PATH="/usr/lib/postgresql/15/bin:$PATH"
 as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
 
 case "${1:-}" in
