@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts or stops the servers the SDK talks to on this machine: PostgreSQL (a throwaway cluster
-# with the database made from db/) and the SQL Server stand-in in front of it (stubs/SqlServer),
+# with the database made from db/: schema.sql, procedures.sql, then each other file) and the SQL Server stand-in in front of it (stubs/SqlServer),
 # on 127.0.0.1:${SQLSERVER_PORT:-14330}.
 #   bash servers.sh start | stop
 set -euo pipefail
@@ -20,7 +20,9 @@ start)
 	as_pg pg_ctl -D "$run/pg" -o "-p $pgport -k $run -c listen_addresses=127.0.0.1" -l "$run/pg.log" -w start >/dev/null
 	psql="psql -q -h 127.0.0.1 -p $pgport -U postgres -v ON_ERROR_STOP=1"
 	$psql -c "CREATE DATABASE mailcarrier" postgres
-	for f in db/schema.sql db/procedures.sql; do $psql -f "$f" mailcarrier >/dev/null; done
+	for f in db/schema.sql db/procedures.sql $(ls db/*.sql | grep -v -e db/schema.sql -e db/procedures.sql); do
+		$psql -f "$f" mailcarrier >/dev/null
+	done
 	dotnet build stubs/SqlServer -nologo -v q -o "$run/sqlserver" >/dev/null
 	nohup dotnet "$run/sqlserver/SqlServer.dll" "$sqlport" "Host=127.0.0.1;Port=$pgport;Username=postgres;Database=mailcarrier" >"$run/sqlserver.log" 2>&1 &
 	echo $! >"$run/sqlserver.pid"
