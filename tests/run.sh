@@ -8,7 +8,7 @@ bash servers.sh start || exit 1
 trap 'bash servers.sh stop' EXIT
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 out=$(mktemp)
-mono "$runner" tests/MailCarrier.Tests/bin/Debug/net48/MailCarrier.Tests.dll "$@" | tee "$out"
+MONO_IOMAP=all mono "$runner" tests/MailCarrier.Tests/bin/Debug/net48/MailCarrier.Tests.dll "$@" | tee "$out"
 rc=${PIPESTATUS[0]}
 sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p' "$out" |
 	while read -r total errors failed skipped; do

@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 using TORVINIA.MailCarrier.AuxLib;
 using TORVINIA.MailCarrier.StgBase;
 using TORVINIA.MailCarrier.WebSDK;
@@ -12,25 +11,19 @@ namespace TORVINIA.MailCarrier.Tests
 		[Fact]
 		public void PathsComeFromTheFileGroupsOfTheirKind()
 		{
-			Guid msgGroup = Guid.NewGuid(), dataGroup = Guid.NewGuid(), msgId = Guid.NewGuid();
-			using (SqlConnection conn = new SqlConnection(GlobalConfig.ConnString))
-			{
-				conn.Open();
-				Mcsp.McFileGroupInsert(conn, null, msgGroup, (int)Mcsp.FileGroupType.Mailbox, "messages", "/store/msg", 1);
-				Mcsp.McFileGroupInsert(conn, null, dataGroup, (int)Mcsp.FileGroupType.Filebox, "files", "/store/data", 1);
-				Mcsp.McFileGroupInsert(conn, null, Guid.NewGuid(), (int)Mcsp.FileGroupType.WebShareTemp, "share", "/store/share", 0);
-			}
+			TestData.AddFileGroups();
+			Guid msgId = Guid.NewGuid();
 
 			FileGroup groups = new FileGroup(GlobalConfig.ConnString, "/web/temp");
 
 			Assert.False(groups.IsStoreMsgDB);
-			Assert.Equal(msgGroup, groups.GetMsgFileGroupId());
-			Assert.Equal(dataGroup, groups.GetDataFileGroupId());
-			Assert.Equal(string.Format("/store/msg\\{0:d4}\\{1}.eml", McspUtil.GetHashValueFromGuid(msgId), msgId), groups.GetMsgFilePath(msgGroup, msgId));
-			Assert.Equal(string.Format("/store/data\\{0:d4}", McspUtil.GetHashValueFromGuid(msgId)), groups.GetDataFileFolder(dataGroup, msgId));
-			Assert.Equal("", groups.GetMsgFileGroup(dataGroup));
+			Assert.Equal(TestData.MsgGroup, groups.GetMsgFileGroupId());
+			Assert.Equal(TestData.DataGroup, groups.GetDataFileGroupId());
+			Assert.Equal(string.Format("{0}/msg\\{1:d4}\\{2}.eml", TestData.Store, McspUtil.GetHashValueFromGuid(msgId), msgId), groups.GetMsgFilePath(TestData.MsgGroup, msgId));
+			Assert.Equal(string.Format("{0}/data\\{1:d4}", TestData.Store, McspUtil.GetHashValueFromGuid(msgId)), groups.GetDataFileFolder(TestData.DataGroup, msgId));
+			Assert.Equal("", groups.GetMsgFileGroup(TestData.DataGroup));
 			Assert.Equal("/web/temp", groups.GetWebTemp());
-			Assert.Equal("/store/share", groups.GetWebShareTemp());
+			Assert.Equal(TestData.Store + "/share", groups.GetWebShareTemp());
 		}
 	}
 }

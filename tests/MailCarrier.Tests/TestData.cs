@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using System.IO;
 using TORVINIA.MailCarrier.StgBase;
 using TORVINIA.MailCarrier.WebSDK;
 
@@ -8,6 +9,28 @@ namespace TORVINIA.MailCarrier.Tests
 	/// <summary>Test data made through the SDK's own calls, and reads of what the calls stored.</summary>
 	static class TestData
 	{
+		/// <summary>The one message, data and web-share file group of the tests, in a folder of their own.</summary>
+		public static readonly string Store = Path.Combine(Path.GetTempPath(), "mailcarrier-store-" + Guid.NewGuid().ToString("N"));
+		public static readonly Guid MsgGroup = Guid.NewGuid(), DataGroup = Guid.NewGuid();
+		private static bool _fileGroups;
+
+		public static void AddFileGroups()
+		{
+			lock (Store)
+			{
+				if (_fileGroups)
+					return;
+				using (SqlConnection conn = new SqlConnection(GlobalConfig.ConnString))
+				{
+					conn.Open();
+					Mcsp.McFileGroupInsert(conn, null, MsgGroup, (int)Mcsp.FileGroupType.Mailbox, "messages", Store + "/msg", 1);
+					Mcsp.McFileGroupInsert(conn, null, DataGroup, (int)Mcsp.FileGroupType.Filebox, "files", Store + "/data", 1);
+					Mcsp.McFileGroupInsert(conn, null, Guid.NewGuid(), (int)Mcsp.FileGroupType.WebShareTemp, "share", Store + "/share", 0);
+				}
+				_fileGroups = true;
+			}
+		}
+
 		public static Guid CreateDomain()
 		{
 			using (SqlConnection conn = new SqlConnection(GlobalConfig.ConnString))
