@@ -122,3 +122,11 @@ CREATE FUNCTION dbo.WpuMailNotifyListInsert(duId uuid, msgId uuid, rsTime timest
 LANGUAGE sql AS $$
   INSERT INTO dbo.WpuMailNotifyList VALUES (duId, msgId, rsTime, "from", subject);
 $$;
+
+-- The root folder of the owner's mailbox of that name (mcInbox, mcSent, ...).
+CREATE FUNCTION dbo.McMailboxFolderSelectRoot(ownerId uuid, mboxName text) RETURNS SETOF dbo.McMailboxFolder
+LANGUAGE sql AS $$
+  SELECT f.* FROM dbo.McMailboxFolder f JOIN dbo.McRsMailbox b ON b.mb_id = f.mb_id
+  WHERE b.mb_owner_id = ownerId AND b.mb_name = mboxName
+    AND f.md_parent = '00000000-0000-0000-0000-000000000000';
+$$;

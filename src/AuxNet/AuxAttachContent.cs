@@ -11,9 +11,11 @@ namespace TORVINIA.MailCarrier.AuxNet
 	{
 		private string _contentId;
 		private string _saveFileName;
+		private string _fileName;
 
-		internal AuxAttachContent(string contentId, string saveFileName)
+		internal AuxAttachContent(string contentId, string saveFileName, string fileName)
 		{
+			_fileName = (fileName != null) ? fileName : "";
 			_contentId = (contentId != null) ? contentId : "";
 			_saveFileName = (saveFileName != null) ? saveFileName : "";
 		}
@@ -33,6 +35,14 @@ namespace TORVINIA.MailCarrier.AuxNet
 		public string SaveFileName
 		{
 			get { return _saveFileName; }
+		}
+
+		/// <summary>
+		/// The attachment's own file name as the message gives it; "" when it has none.
+		/// </summary>
+		public string FileName
+		{
+			get { return _fileName; }
 		}
 	}
 }

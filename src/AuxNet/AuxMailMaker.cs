@@ -8,7 +8,8 @@ using MimeKit.Utils;
 namespace TORVINIA.MailCarrier.AuxNet
 {
 	/// <summary>
-	/// Builds one single-part message (plain text or HTML body) and writes it as an .eml file.
+	/// Builds a message (plain text or HTML body, with an alternative form where AlterBody is set)
+	/// and writes it as an .eml file.
 	/// The MIME work is handed on to MimeKit. The file has CRLF line ends and the headers Date,
 	/// From, To, Subject, Message-ID, MIME-Version, the extra headers of AddExtHeader, then
 	/// Content-Type and Content-Transfer-Encoding of the body.
@@ -52,6 +53,8 @@ namespace TORVINIA.MailCarrier.AuxNet
 		private string _charset = "utf-8";
 		private string _subject = "";
 		private string _body = "";
+		private string _alterBody = "";
+		private string _alterContentType = "text/plain";
 		private List<KeyValuePair<string, string>> _extHeaders = new List<KeyValuePair<string, string>>();
 
 		/// <summary>
@@ -111,6 +114,23 @@ namespace TORVINIA.MailCarrier.AuxNet
 		public string Body
 		{
 			set { _body = (value != null) ? value : ""; }
+		}
+
+		/// <summary>
+		/// A second form of the body (an iCalendar, say): when set, the message is
+		/// multipart/alternative with the body first and this part, of AlterContentType, second.
+		/// </summary>
+		public string AlterBody
+		{
+			set { _alterBody = (value != null) ? value : ""; }
+		}
+
+		/// <summary>
+		/// The Content-Type value of AlterBody, e.g. "text/calendar; method=REQUEST".
+		/// </summary>
+		public string AlterContentType
+		{
+			set { _alterContentType = value; }
 		}
 
 		/// <summary>
@@ -222,6 +242,16 @@ namespace TORVINIA.MailCarrier.AuxNet
 			body.SetText(headerEncoding, ToCrLf(_body));
 			body.ContentTransferEncoding = GetContentEncoding(headerEncoding);
 			message.Body = body;
+			if (_alterBody != "")
+			{
+				ContentType type = ContentType.Parse(_alterContentType);
+				TextPart alter = new TextPart(type.MediaSubtype);
+				alter.SetText(headerEncoding, ToCrLf(_alterBody));
+				foreach (Parameter param in type.Parameters)
+					alter.ContentType.Parameters[param.Name] = param.Value;
+				alter.ContentTransferEncoding = body.ContentTransferEncoding;
+				message.Body = new MultipartAlternative(body, alter);
+			}
 
 			return message;
 		}

@@ -121,7 +121,7 @@ namespace TORVINIA.MailCarrier.AuxNet
 			if (flag != AttachFlag.AttachFile)
 			{
 				foreach (MimeEntity part in parts)
-					_attachments.Add(new AuxAttachContent(part.ContentId, ""));
+					_attachments.Add(new AuxAttachContent(part.ContentId, "", FileNameOf(part)));
 				return true;
 			}
 
@@ -142,7 +142,7 @@ namespace TORVINIA.MailCarrier.AuxNet
 					string path = Path.Combine(attachDir, fileName);
 					saved.Add(path);
 					SaveContent(part, path);
-					_attachments.Add(new AuxAttachContent(part.ContentId, fileName));
+					_attachments.Add(new AuxAttachContent(part.ContentId, fileName, FileNameOf(part)));
 				}
 			}
 			catch (Exception)
@@ -420,6 +420,12 @@ namespace TORVINIA.MailCarrier.AuxNet
 			if (MimeTypes.TryGetExtension(entity.ContentType.MimeType, out mimeExt))
 				return mimeExt;
 			return "";
+		}
+
+		private static string FileNameOf(MimeEntity part)
+		{
+			MimePart mimePart = part as MimePart;
+			return (mimePart != null) ? mimePart.FileName : null;
 		}
 
 		private static bool IsPlainName(string text)

@@ -9,7 +9,8 @@ namespace TORVINIA.MailCarrier.Tests
 	/// <summary>Test data made through the SDK's own calls, and reads of what the calls stored.</summary>
 	static class TestData
 	{
-		/// <summary>The one message, data and web-share file group of the tests, in a folder of their own.</summary>
+		/// <summary>The one message, data and web-share file group of the tests, in a folder of their own;
+		/// add them before GlobalConfig.FileGroup is first used.</summary>
 		public static readonly string Store = Path.Combine(Path.GetTempPath(), "mailcarrier-store-" + Guid.NewGuid().ToString("N"));
 		public static readonly Guid MsgGroup = Guid.NewGuid(), DataGroup = Guid.NewGuid();
 		private static bool _fileGroups;
@@ -20,6 +21,7 @@ namespace TORVINIA.MailCarrier.Tests
 			{
 				if (_fileGroups)
 					return;
+				Directory.CreateDirectory(GlobalConfig.WebTempPath);
 				using (SqlConnection conn = new SqlConnection(GlobalConfig.ConnString))
 				{
 					conn.Open();

@@ -905,7 +905,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Mail
 					msg.SentTime = msg.RecvTime;
 					msg.Size = (int)dr["mm_size"];
 					msg.Flag = (int)dr["mm_msgFlag"];
-					msg.ActionFlag = (Message.MsgActionFlag)dr["mm_action"];
+					msg.ActionFlag = (Mcsp.MsgActionFlag)dr["mm_action"];
 					msg.ActionTime = McspUtil.IsNull(dr["mm_actionTime"], DateTime.MinValue);
 					msg.GroupCode = (DateTime)dr["mm_groupcode"];
 					
@@ -931,7 +931,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Mail
 					msg.SentTime = msg.RecvTime;
 					msg.Size = (int)dr["mm_size"];
 					msg.Flag = (int)dr["mm_msgFlag"];
-					msg.ActionFlag = (Message.MsgActionFlag)dr["mm_action"];
+					msg.ActionFlag = (Mcsp.MsgActionFlag)dr["mm_action"];
 					msg.ActionTime = McspUtil.IsNull(dr["mm_actionTime"], DateTime.MinValue);
 					msg.GroupCode = (DateTime)dr["mm_groupcode"];
 					msg.Summary = displaySummary ? McspUtil.IsNull(dr["mm_summary"], "") : "";
@@ -967,7 +967,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Mail
 				msg.SentTime = msg.RecvTime;
 				msg.Size = (int)dr["mm_size"];
 				msg.Flag = (int)dr["mm_msgFlag"];
-				msg.ActionFlag = (Message.MsgActionFlag)dr["mm_action"];
+				msg.ActionFlag = (Mcsp.MsgActionFlag)dr["mm_action"];
 				msg.ActionTime = McspUtil.IsNull(dr["mm_actionTime"], DateTime.MinValue);
 				msg.GroupCode = (DateTime)dr["mm_groupcode"];
 				msg.Summary = displaySummary ? McspUtil.IsNull(dr["mm_summary"], "") : "";
