@@ -140,19 +140,7 @@ namespace TORVINIA.MailCarrier.AuxNet
 		/// </summary>
 		public void AddExtHeader(string name, string value)
 		{
-			if (name == null)
-				throw new ArgumentNullException("name");
-			name = name.Trim();
-			if (name.EndsWith(":"))
-				name = name.Substring(0, name.Length - 1).TrimEnd();
-			if (name == "")
-				throw new ArgumentException("The header name is empty.", "name");
-			foreach (char c in name)
-			{
-				if (c <= ' ' || c >= 127 || c == ':')
-					throw new ArgumentException("Invalid header name: " + name, "name");
-			}
-			_extHeaders.Add(new KeyValuePair<string, string>(name, (value != null) ? value : ""));
+			_extHeaders.Add(new KeyValuePair<string, string>(name.TrimEnd(':'), (value != null) ? value : ""));
 		}
 
 		/// <summary>

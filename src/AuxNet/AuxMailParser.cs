@@ -64,12 +64,10 @@ namespace TORVINIA.MailCarrier.AuxNet
 		/// (created where missing) as "{attachNamePrefix}_{n}{.ext}", n counting from 1 and .ext
 		/// taken from the attachment's file name or its MIME type; false also when a save fails
 		/// (the files saved so far are deleted then). attachDir and attachNamePrefix are not used
-		/// with AF_CountOnly; AttachFile without attachDir throws ArgumentNullException.
+		/// with AF_CountOnly.
 		/// </summary>
 		public bool ParseAll(string emlPath, string attachDir, string attachNamePrefix, AttachFlag flag)
 		{
-			if (flag == AttachFlag.AttachFile && (attachDir == null || attachDir == ""))
-				throw new ArgumentNullException("attachDir", "AttachFlag.AttachFile needs the folder to save into.");
 			Reset();
 
 			MimeMessage message;
