@@ -32,7 +32,7 @@ namespace TORVINIA.MailCarrier.WebSDK.User
 		{
 			using (SqlConnection conn = new SqlConnection(GlobalConfig.ConnString))
 			{
-				Load(McspEx.McDomainUserSelectByAccount2(conn, account, domainId));
+				Load(McspEx.McDomainUserSelectByAccount2(conn, account, domainId), domainId);
 			}
 		}
 
@@ -48,13 +48,13 @@ namespace TORVINIA.MailCarrier.WebSDK.User
 			}
 		}
 
-		private void Load(DataSet ds)
+		private void Load(DataSet ds, Guid domainId = default(Guid))
 		{
 			if (ds.Tables[0].Rows.Count == 0)
 				return;
 			DataRow dr = ds.Tables[0].Rows[0];
 			_id = (Guid)dr["du_id"];
-			_domainId = (Guid)dr["dm_id"];
+			_domainId = domainId != Guid.Empty ? domainId : (Guid)dr["dm_id"];
 			_account = (string)dr["du_userId"];
 			_name = McspUtil.IsNull(dr["du_name"], "");
 			_mailAddress = _account + "@" + (string)dr["dm_name"];
