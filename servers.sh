@@ -13,7 +13,7 @@ as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi
 
 case "${1:-}" in
 start)
-	"$0" stop >/dev/null 2>&1 || true
+	bash "$0" stop >/dev/null 2>&1 || true
 	mkdir -p "$run"
 	[ "$(id -u)" = 0 ] && chown postgres "$run"
 	as_pg initdb -D "$run/pg" -U postgres -A trust -E UTF8 >/dev/null
