@@ -17,6 +17,7 @@ namespace TORVINIA.MailCarrier.Tests
 		}
 	}
 
+	[Collection("Anti-virus daemon")]
 	public class AntiVirusTests : IClassFixture<AntiVirusDaemon>
 	{
 		private static string WriteFile(string text)
