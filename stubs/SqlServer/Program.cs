@@ -390,8 +390,17 @@ class TdsSession(TcpClient client, string pgConnString)
 		Match top = Regex.Match(sql, @"^(\s*SELECT\s+)TOP\s*\(?\s*(\d+)\s*\)?\s+", RegexOptions.IgnoreCase);
 		if (top.Success)
 			sql = top.Groups[1].Value + sql[top.Length..].TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[2].Value;
-		// SELECT name=expr FROM ... -> SELECT expr AS name FROM ...
-		sql = Regex.Replace(sql, @"\bSELECT\s+(\w+)\s*=\s*([^,]+?)\s+FROM\b", "SELECT $2 AS $1 FROM", RegexOptions.IgnoreCase);
+		// SELECT a=x, b, c=y.z FROM ... -> SELECT x AS a, b, y.z AS c FROM ... (the first select list)
+		Match list = Regex.Match(sql, @"\bSELECT\s+(.*?)\s+FROM\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+		if (list.Success)
+		{
+			string items = string.Join(",", Regex.Split(list.Groups[1].Value, @",(?![^()]*\))").Select(item => Regex.Replace(item, @"^(\s*)(\w+)\s*=(?!=)\s*(.+?)\s*$", "$1$3 AS $2", RegexOptions.Singleline)));
+			sql = sql[..list.Groups[1].Index] + items + sql[(list.Groups[1].Index + list.Groups[1].Length)..];
+		}
+		// 0x80 (an int in hex) -> 128
+		sql = Regex.Replace(sql, @"\b0x([0-9A-Fa-f]{1,8})\b", m => Convert.ToInt64(m.Groups[1].Value, 16).ToString());
+		// exec proc @a, @b -> SELECT * FROM proc(@a, @b)
+		sql = Regex.Replace(sql, @"^\s*exec(?:ute)?\s+([\w.]+)\s*(.*?)\s*;?\s*$", "SELECT * FROM $1($2)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		// T-SQL's COUNT is an int.
 		sql = Regex.Replace(sql, @"\bCOUNT\s*\(([^()]*)\)", "CAST(COUNT($1) AS int)", RegexOptions.IgnoreCase);
 		return sql;

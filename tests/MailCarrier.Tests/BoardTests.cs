@@ -206,7 +206,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal((int)Mcsp.MsgNewFlag.NotRead, TestData.Scalar("SELECT m.mm_new FROM dbo.McMailboxMsg m JOIN dbo.WpuMailNotifyList w ON w.mm_id = m.mm_id WHERE w.du_id = @p0", _kim));
 		}
 
-		[Fact(Skip = "stand-in: Mcsp.McBoardSubscriptionSelect4Comment (StgBase/Mcsp.7.cs:210,233) sends the T-SQL hex literal 0x80, which PostgreSQL 15 refuses: trailing junk after numeric literal at or near \"0x80\"")]
+		[Fact]
 		public void CommentNoticesReachTheArticleWriterAndTheQuestionAuthor()
 		{
 			Directory.CreateDirectory(GlobalConfig.WebTempPath);

@@ -113,7 +113,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(fileId, TestData.Scalar("SELECT fl_id FROM dbo.McMailboxImport WHERE md_id = @p0 AND md_name = 'Archive' AND mi_mailAddr = 'kim@example.test'", mailFolder));
 		}
 
-		[Fact(Skip = "stand-in: McspEx.McRsFileboxSelectBySubscribe (StgBase/McsPEx.cs:411) sends T-SQL aliases past the first select item (SELECT fb_id=b.fb_id, ..., fb_name=a.fb_name, ...), which PostgreSQL takes as comparisons: column reference \"fb_id\" is ambiguous")]
+		[Fact]
 		public void SubscribeFileboxesListsTheFileboxesSubscribedAsGuest()
 		{
 			UserFilebox boxes = new UserFilebox(_kim);
@@ -122,7 +122,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(new[] { _private }, new UserFilebox(_kim).SubscribeFileboxes.Select(f => f.ID));
 		}
 
-		[Fact(Skip = "stand-in: Mcsp.McDomainUserGetFileboxUsage (StgBase/MCSP.3.cs:453) sends \"exec dbo.McDomainUserGetFileboxUsage @Id\", which PostgreSQL refuses: syntax error at or near \"exec\"")]
+		[Fact]
 		public void SpaceAllowedAndUsedComeFromTheUserAndHisFileboxes()
 		{
 			string src = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
