@@ -124,15 +124,19 @@ LANGUAGE sql AS $$
   RETURNING ab_id;
 $$;
 
+-- A new filebox gets its root folder (fd_parent = empty GUID), named like the filebox.
 CREATE FUNCTION dbo.McRsFileboxInsert(ownerId uuid, name text, "desc" text, resType integer,
     maxSize bigint, guestPermit integer, guestPwd text, guestAccess integer) RETURNS uuid
-LANGUAGE sql AS $$
+LANGUAGE plpgsql AS $$
+DECLARE id uuid := gen_random_uuid();
+BEGIN
   INSERT INTO dbo.McRsFilebox (fb_id, fb_owner_id, fb_name, fb_desc, fb_resourceType, fb_maxSize,
       fb_guestPermit, fb_guestPwd, fb_guestAccess)
-  VALUES (gen_random_uuid(), ownerId, name, "desc", resType, maxSize,
-      guestPermit, guestPwd, guestAccess)
-  RETURNING fb_id;
-$$;
+  VALUES (id, ownerId, name, "desc", resType, maxSize, guestPermit, guestPwd, guestAccess);
+  INSERT INTO dbo.McFileboxFolder (fd_id, fb_id, fd_parent, fd_name)
+    VALUES (gen_random_uuid(), id, '00000000-0000-0000-0000-000000000000', name);
+  RETURN id;
+END $$;
 
 CREATE FUNCTION dbo.McRsCalendarInsert(ownerId uuid, name text, "desc" text, resType integer)
 RETURNS uuid
