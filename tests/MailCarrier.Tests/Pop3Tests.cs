@@ -43,11 +43,6 @@ namespace TORVINIA.MailCarrier.Tests
 				"Content-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes(content)) + "\r\n--b1--\r\n";
 		}
 
-		// Every fetch of a new message reads the quota with the T-SQL text "exec dbo.McDomainUserGetMailboxUsage @Id"
-		// (src/StgBase/MCSP.3.cs:479); the SQL stand-in hands it on as written (stubs/SqlServer/Program.cs:387,
-		// Rewrite has no "exec proc @p" form) and PostgreSQL answers: syntax error at or near "exec".
-		private const string NoExec = "the SQL stand-in does not rewrite \"exec dbo.McDomainUserGetMailboxUsage @Id\": PostgreSQL: syntax error at or near \"exec\"";
-
 		// The EICAR test signature, put together here so that no file of the repository holds it whole.
 		private static readonly string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$" + "EICAR-STANDARD-ANTIVIRUS-" + "TEST-FILE!$H+H*";
 
@@ -196,7 +191,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal("", new ExternalPop3(account.ID).Name);
 		}
 
-		[Fact(Skip = NoExec)]
+		[Fact]
 		public void GetMailsFetchesEachMessageOnce()
 		{
 			Guid inbox;
@@ -229,7 +224,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(3, MessagesIn(inbox));
 		}
 
-		[Fact(Skip = NoExec)]
+		[Fact]
 		public void GetMailsStopsAtTheQuota()
 		{
 			Guid inbox;
@@ -249,7 +244,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(1, MessagesIn(inbox));
 		}
 
-		[Fact(Skip = NoExec)]
+		[Fact]
 		public void GetMailsKeepsOutInfectedMessages()
 		{
 			Guid inbox;
