@@ -1433,7 +1433,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
             switch (_recurFinish.Type)
             {
                 case RecurrentFinish.FinishType.Occurrence:
-                    finish = this.BeginTime.AddMonths(_recurFinish.Occurrence * interval - 1);
+                    finish = this.BeginTime.AddYears(_recurFinish.Occurrence * interval - 1);
                     break;
                 case RecurrentFinish.FinishType.Until:
                     finish = _recurFinish.Until;
