@@ -875,7 +875,6 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar.iCalendar
 							{
 								_recurrence.Type = iRecurrenceType.Yearly;
 							}
-							_recurrence.Type = iRecurrenceType.Yearly;
 							break;
 					}
 				}
@@ -943,7 +942,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar.iCalendar
 					{
 						xstddate = xstandard.SelectSingleNode("dtstart");
 						_standardDate = GetDateTimeValue(xstddate);
-						_daylightBias = GetBiasFromTimeOffset(strTo);
+						_standardBias = GetBiasFromTimeOffset(strTo);
 					}
 
 					XmlNode xdaylight = xtimezone.SelectSingleNode("daylight");
