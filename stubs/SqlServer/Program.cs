@@ -122,8 +122,7 @@ class TdsSession(TcpClient client, string pgConnString)
 		{
 			int len = Math.Min(_packetSize - 8, data.Length - offset);
 			bool last = offset + len == data.Length;
-			_net.Write(new byte[] { type, (byte)(last ? 1 : 0), (byte)((len + 8) >> 8), (byte)(len + 8), 0, 0, (byte)packetId++, 0 });
-			_net.Write(data, offset, len);
+			_net.Write([type, (byte)(last ? 1 : 0), (byte)((len + 8) >> 8), (byte)(len + 8), 0, 0, (byte)packetId++, 0, .. data.AsSpan(offset, len)]);
 			offset += len;
 		} while (offset < data.Length);
 	}

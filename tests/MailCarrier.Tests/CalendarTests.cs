@@ -136,7 +136,7 @@ namespace TORVINIA.MailCarrier.Tests
 
 		// CA2 below the licence check: Convert adds through the internal AddAppointment, which copies a
 		// meeting into the calendar of each attendee that is a user here (found by McDomainUserSelectByUser)
-		[Fact(Skip = "needs dbo.McDomainUserSelectByUser of db/user.sql (users branch), not merged yet")]
+		[Fact]
 		public void AMeetingAddedBelowTheLicenceCheckIsCopiedToInternalAttendees()
 		{
 			Guid domainId = TestData.CreateDomain();
