@@ -386,6 +386,24 @@ class TdsSession(TcpClient client, string pgConnString)
 	/// project's statements need.</summary>
 	static string Rewrite(string sql)
 	{
+		// IF EXISTS(q) BEGIN <one statement a line> END, or IF EXISTS(q) <statement> ELSE <statement>
+		// (PermitSendEx.SaveConfig, PsConfirmListConfirm/Reject/Cancel): q is taken once, before a
+		// statement of the block changes it, into the transaction's setting tds.if (a SELECT of no
+		// columns sends no result set); each UPDATE/DELETE gets it as the first term of its first
+		// WHERE (its own), each INSERT ... VALUES (v) becomes INSERT ... SELECT v WHERE it (NOT it
+		// after ELSE).
+		Match ifExists = Regex.Match(sql, @"^\s*IF\s+EXISTS\s*(\([^()]*\))\s*(?:BEGIN\s+(.*)\s+END|(.*?)\s+ELSE\s+(.*?))\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+		if (ifExists.Success)
+		{
+			static string Guard(string statement, string cond) => Regex.IsMatch(statement, @"^\s*INSERT\b", RegexOptions.IgnoreCase)
+				? Regex.Replace(statement, @"\bVALUES\s*\((.*)\)\s*$", $"SELECT $1 WHERE {cond}", RegexOptions.IgnoreCase | RegexOptions.Singleline)
+				: Regex.Replace(statement, @"\bWHERE\s+(.*?)\s*$", $"WHERE {cond} AND ($1)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+			const string cond = "current_setting('tds.if')::boolean";
+			var statements = ifExists.Groups[2].Success
+				? ifExists.Groups[2].Value.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(s => Guard(s, cond))
+				: new[] { Guard(ifExists.Groups[3].Value, cond), Guard(ifExists.Groups[4].Value, "NOT " + cond) };
+			sql = $"SELECT FROM set_config('tds.if', (EXISTS{ifExists.Groups[1].Value})::text, true);\n" + string.Join(";\n", statements);
+		}
 		// SELECT TOP n ... -> SELECT ... LIMIT n
 		Match top = Regex.Match(sql, @"^(\s*SELECT\s+)TOP\s*\(?\s*(\d+)\s*\)?\s+", RegexOptions.IgnoreCase);
 		if (top.Success)
