@@ -87,9 +87,6 @@ CREATE TABLE dbo.McMailboxRr (
   mrr_sendstatus integer
 );
 
--- LoadConfig reads CurrentUsage from the used size of one fixed filebox.
-ALTER TABLE dbo.McRsFilebox ADD COLUMN fb_usedSize bigint NOT NULL DEFAULT 0;
-
 -- The default notice sender is postmaster at this domain's name.
 CREATE FUNCTION dbo.McDomainSelectById(id uuid) RETURNS SETOF dbo.McDomain
 LANGUAGE sql AS $$
