@@ -125,13 +125,6 @@ LANGUAGE sql STABLE AS $$
   FROM dbo.McRsCalendar c WHERE c.c_id = id;
 $$;
 
--- The user's rights on any resource; 0 when there are none.
-CREATE FUNCTION dbo.McspGetAccessFlag(userId uuid, resId uuid, OUT accessFlag integer)
-LANGUAGE sql STABLE AS $$
-  SELECT coalesce(max(r.accessFlag), 0) FROM dbo.McResourceDomainUser r
-  WHERE r.du_id = userId AND r.resourceId = resId;
-$$;
-
 CREATE FUNCTION dbo.McDomainCalendarSelectById(id uuid) RETURNS SETOF dbo.McDomainCalendar
 LANGUAGE sql STABLE AS $$
   SELECT * FROM dbo.McDomainCalendar WHERE dm_id = id;

@@ -56,11 +56,6 @@ LANGUAGE sql AS $$
   DELETE FROM dbo.McExternalPop3 WHERE ep_id = id;
 $$;
 
-CREATE FUNCTION dbo.McMailboxFolderSelectById(id uuid) RETURNS SETOF dbo.McMailboxFolder
-LANGUAGE sql AS $$
-  SELECT * FROM dbo.McMailboxFolder WHERE md_id = id;
-$$;
-
 -- The user's quota and what the messages in the folders of the mailboxes the user owns take
 -- (called as T-SQL text: "exec dbo.McDomainUserGetMailboxUsage @Id").
 CREATE FUNCTION dbo.McDomainUserGetMailboxUsage(id uuid)
