@@ -38,7 +38,9 @@ class TdsSession(TcpClient client, string pgConnString)
 	const byte TokColMetaData = 0x81, TokRow = 0xD1, TokDone = 0xFD, TokDoneProc = 0xFE, TokDoneInProc = 0xFF;
 	const byte TokEnvChange = 0xE3, TokError = 0xAA, TokLoginAck = 0xAD, TokReturnStatus = 0x79, TokReturnValue = 0xAC;
 	const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttn = 0x20;
-	static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+	// Korean_Wansung_CI_AS: SqlClient sends non-Unicode text (varchar, text) in code page 949.
+	static readonly byte[] Collation = { 0x12, 0x04, 0xD0, 0x00, 0x00 };
+	static readonly Encoding Ansi = CodePagesEncodingProvider.Instance.GetEncoding(949)!;
 
 	readonly NetworkStream _net = client.GetStream();
 	NpgsqlConnection _pg = null!;
@@ -579,7 +581,7 @@ class TdsSession(TcpClient client, string pgConnString)
 			}
 			case 0xA5: case 0xAD: case 0x22: return v;
 			case 0xE7: case 0xEF: case 0x63: case 0xF1: return Encoding.Unicode.GetString(v);
-			default: return Encoding.Latin1.GetString(v);
+			default: return Ansi.GetString(v);
 		}
 	}
 
@@ -620,7 +622,7 @@ class TdsSession(TcpClient client, string pgConnString)
 		if (type is 0xA5 or 0xA7 or 0xAD or 0xAF or 0xE7 or 0xEF)
 		{
 			if (value == null) { WriteUShort(0xFFFF); return; }
-			byte[] bytes = value as byte[] ?? (type is 0xA7 or 0xAF ? Encoding.Latin1 : Encoding.Unicode).GetBytes(Convert.ToString(value)!);
+			byte[] bytes = value as byte[] ?? (type is 0xA7 or 0xAF ? Ansi : Encoding.Unicode).GetBytes(Convert.ToString(value)!);
 			WriteUShort(bytes.Length);
 			_out.Write(bytes);
 			return;

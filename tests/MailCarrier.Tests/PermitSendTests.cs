@@ -254,9 +254,8 @@ namespace TORVINIA.MailCarrier.Tests
 			_ps.LoadConfig();
 			_ps.PermitMail.Apply = true;
 			_ps.RejectMailEx.Apply = true;
-			// The bodies are saved as SqlDbType.Text, code-page text: the stand-in's Latin1 collation
-			// keeps no Korean there, so this body is plain ASCII.
-			_ps.RejectMailEx.Body = "<p><$rcpt_addr$> declined by <$confirmer_name$>: <$confirmer_comment$></p>";
+			// The bodies are saved as SqlDbType.Text, code-page text (the Korean collation's 949).
+			_ps.RejectMailEx.Body = "<p><$rcpt_addr$> 거부 <$confirmer_name$>: <$confirmer_comment$></p>";
 			_ps.SaveConfig();
 			Func<string, Guid> inbox = subject => TestData.Scalar("SELECT m.mm_id FROM dbo.McMailboxMsg m JOIN dbo.McMailboxFolder f ON f.md_id = m.md_id " +
 				"JOIN dbo.McRsMailbox b ON b.mb_id = f.mb_id WHERE b.mb_owner_id = @p0 AND b.mb_name = 'mcInbox' AND m.mm_subject = @p1", _sender, subject) as Guid? ?? Guid.Empty;
@@ -275,7 +274,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(2, TestData.Scalar("SELECT COUNT(*) FROM dbo.WpuMailNotifyList WHERE du_id = @p0", _sender));
 			AuxMailParser parser = new AuxMailParser(false);
 			Assert.True(parser.ParseAll(GlobalConfig.FileGroup.GetMsgFilePath((Guid)TestData.Scalar("SELECT fg_id FROM dbo.McMailboxMsg WHERE mm_id = @p0", rejected), rejected), null, null, AuxMailParser.AttachFlag.AF_CountOnly));
-			Assert.Contains("kim@example.test; lee@example.test declined by boss/deputy: not &lt;b&gt;now&lt;/b&gt;", parser.HtmlText);
+			Assert.Contains("kim@example.test; lee@example.test 거부 boss/deputy: not &lt;b&gt;now&lt;/b&gt;", parser.HtmlText);
 		}
 	}
 }
