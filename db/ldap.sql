@@ -93,18 +93,3 @@ LANGUAGE sql AS $$
     JOIN dbo.McDomain d ON d.dm_id = u.dm_id
   WHERE c.ct_id = contactId AND (a.ab_flag & 1) <> 0;
 $$;
-
--- TEMPORARY, for this branch's tests only: branch main defines these in db/user.sql
--- (dm_flag, McDomainUserSelectById) and db/permit.sql (McDomainSelectById). dm_flag is
--- Mcsp.DomainFlag (1 PublishPrivateContacts, 2 PublishShareContacts); NULL counts as 0.
-ALTER TABLE dbo.McDomain ADD COLUMN dm_flag integer;
-
-CREATE FUNCTION dbo.McDomainSelectById(id uuid) RETURNS SETOF dbo.McDomain
-LANGUAGE sql AS $$
-  SELECT * FROM dbo.McDomain WHERE dm_id = id;
-$$;
-
-CREATE FUNCTION dbo.McDomainUserSelectById(id uuid) RETURNS SETOF dbo.McDomainUser
-LANGUAGE sql AS $$
-  SELECT * FROM dbo.McDomainUser WHERE du_id = id;
-$$;
