@@ -387,6 +387,12 @@ class TdsSession(TcpClient client, string pgConnString)
 	/// project's statements need.</summary>
 	static string Rewrite(string sql)
 	{
+		// UPDATETEXT table.column @Pointer @Offset 0 @Bytes (Contact.StoreBinaryData): a call of
+		// setup.sql's updatetext, which finds the row by the text pointer, the 16 bytes of the
+		// row's uuid primary key that the product's functions hand out.
+		Match updateText = Regex.Match(sql, @"^\s*UPDATETEXT\s+([\w.]+)\.(\w+)\s+(\S+)\s+(\S+)\s+(\S+)\s+(\S+)\s*;?\s*$", RegexOptions.IgnoreCase);
+		if (updateText.Success)
+			return updateText.Result("SELECT FROM updatetext('$1', '$2', $3, $4, $5, $6)");
 		// IF EXISTS(q) BEGIN <one statement a line> END, or IF EXISTS(q) <statement> ELSE <statement>
 		// (PermitSendEx.SaveConfig, PsConfirmListConfirm/Reject/Cancel): q is taken once, before a
 		// statement of the block changes it, into the transaction's setting tds.if (a SELECT of no

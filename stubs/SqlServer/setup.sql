@@ -9,3 +9,12 @@ DO $$BEGIN
 		CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 	END IF;
 END$$;
+-- UPDATETEXT table.column pointer offset delete data, as Rewrite() hands it on: inserts data at offset
+-- (NULL: the end), first deleting delete bytes (NULL: all from offset), in the row whose uuid primary
+-- key has the 16 bytes of pointer (TEXTPTR, as the product's functions give it: uuid_send(key)).
+CREATE OR REPLACE FUNCTION updatetext(tbl regclass, col name, ptr bytea, off integer, del integer, data bytea) RETURNS void LANGUAGE plpgsql AS $$
+DECLARE key name := (SELECT a.attname FROM pg_index i JOIN pg_attribute a ON a.attrelid = i.indrelid AND a.attnum = i.indkey[0] WHERE i.indrelid = tbl AND i.indisprimary);
+BEGIN
+	EXECUTE format('UPDATE %s SET %2$I = overlay(%2$I placing $1 from coalesce($2, length(%2$I)) + 1 for coalesce($3, length(%2$I) - coalesce($2, length(%2$I)))) WHERE %3$I = encode($4, ''hex'')::uuid', tbl, col, key)
+		USING data, off, del, ptr;
+END $$;
