@@ -1122,7 +1122,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
 		{
 			using(SqlConnection conn = new SqlConnection(GlobalConfig.ConnString))
 			{
-				McspEx.GetAddressBookAndFolderId(conn, _id, out folderId, out addrbookId);
+				McspEx.GetAddressBookAndFolderId(conn, _id, out addrbookId, out folderId);
 			}
 		}
 	}
