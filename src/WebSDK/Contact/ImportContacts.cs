@@ -311,7 +311,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
             {
                 // Strips the outer quotes and turns doubled quotes back into single ones, the
                 // reverse of the export quoting.
-                string value = fields[i].Trim('\"');
+                string value = Regex.Replace(fields[i], "^\"(.*)\"$", "$1", RegexOptions.Singleline);
                 value = value.Replace("\"\"", "\"");
                 int field = this._field[fi];
 
