@@ -393,3 +393,23 @@ CREATE FUNCTION dbo.McAccessGroupUserDelete(groupId uuid, userId uuid) RETURNS v
 LANGUAGE sql AS $$
   DELETE FROM dbo.McAccessGroupUser WHERE ag_id = groupId AND du_id = userId;
 $$;
+
+CREATE FUNCTION dbo.McOrgzTitleInsert(orId uuid, name text, viewOrder integer) RETURNS uuid
+LANGUAGE sql AS $$
+  INSERT INTO dbo.McOrgzTitle (ort_id, or_id, ort_name, ort_vieworder) VALUES (gen_random_uuid(), orId, name, viewOrder)
+  RETURNING ort_id;
+$$;
+
+CREATE FUNCTION dbo.McOrganizationInsert(orId uuid, name text, nodeType integer, memberId uuid, parentId uuid) RETURNS uuid
+LANGUAGE sql AS $$
+  INSERT INTO dbo.McOrganization (orz_id, or_id, orz_parent, orz_name, orz_type, orz_member_id)
+  VALUES (gen_random_uuid(), orId, parentId, name, nodeType, memberId)
+  RETURNING orz_id;
+$$;
+
+-- The three-argument wrapper sends no view order: the stored one stays.
+CREATE FUNCTION dbo.McOrganizationUpdate2(id uuid, name text, ortId uuid, viewOrder integer DEFAULT NULL) RETURNS void
+LANGUAGE sql AS $$
+  UPDATE dbo.McOrganization SET orz_name = name, ort_id = ortId, orz_vieworder = coalesce(viewOrder, orz_vieworder)
+  WHERE orz_id = id;
+$$;
