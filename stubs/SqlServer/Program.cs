@@ -394,12 +394,13 @@ class TdsSession(TcpClient client, string pgConnString)
 		if (updateText.Success)
 			return updateText.Result("SELECT FROM updatetext('$1', '$2', $3, $4, $5, $6)");
 		// IF EXISTS(q) BEGIN <one statement a line> END, or IF EXISTS(q) <statement> ELSE <statement>
-		// (PermitSendEx.SaveConfig, PsConfirmListConfirm/Reject/Cancel): q is taken once, before a
+		// (PermitSendEx.SaveConfig, PsConfirmListConfirm/Reject/Cancel, Mcsp.WpuApvNotifyListInsert): q, with
+		// one level of parentheses inside, is taken once, before a
 		// statement of the block changes it, into the transaction's setting tds.if (a SELECT of no
 		// columns sends no result set); each UPDATE/DELETE gets it as the first term of its first
 		// WHERE (its own), each INSERT ... VALUES (v) becomes INSERT ... SELECT v WHERE it (NOT it
 		// after ELSE).
-		Match ifExists = Regex.Match(sql, @"^\s*IF\s+EXISTS\s*(\([^()]*\))\s*(?:BEGIN\s+(.*)\s+END|(.*?)\s+ELSE\s+(.*?))\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+		Match ifExists = Regex.Match(sql, @"^\s*IF\s+EXISTS\s*(\((?:[^()]|\([^()]*\))*\))\s*(?:BEGIN\s+(.*)\s+END|(.*?)\s+ELSE\s+(.*?))\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		if (ifExists.Success)
 		{
 			static string Guard(string statement, string cond) => Regex.IsMatch(statement, @"^\s*INSERT\b", RegexOptions.IgnoreCase)

@@ -359,8 +359,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(new[] { held.ID }, Listed("apvwriter", Box.DRAFT_SUSPENDED));
 		}
 
-		[Fact(Skip = "The stand-in's IF EXISTS rewrite takes no parentheses inside the condition: Mcsp.WpuApvNotifyListInsert sends " +
-			"\"IF EXISTS(SELECT * FROM dbo.WpuUserSubscription WHERE du_id=@DuId AND (ud_service & 0x100) > 0) BEGIN INSERT INTO dbo.WpuApvNotifyList(...) VALUES (...) END\"")]
+		[Fact]
 		public void WebPushNoticesAreWrittenForSubscribersOnly()
 		{
 			TestData.Scalar("INSERT INTO dbo.WpuUserSubscription (du_id, ud_endpoint, ud_service) VALUES (@p0, 'https://push.test/1', 256)", _first);
@@ -466,7 +465,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.False(ApprovalSignature.Exists(_writer));
 		}
 
-		[Fact(Skip = "The stand-in does not take UPDATETEXT: ApprovalSignature.StoreImageData sends \"UPDATETEXT ApvSignature.aps_image @Pointer @Offset 0 @Bytes\"")]
+		[Fact]
 		public void SignatureImageIsStoredInChunksAndReadBack()
 		{
 			byte[] image = Enumerable.Range(0, 40000).Select(i => (byte)i).ToArray();
