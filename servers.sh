@@ -23,7 +23,7 @@ start)
 	for f in db/schema.sql db/procedures.sql $(ls db/*.sql | grep -v -e db/schema.sql -e db/procedures.sql); do
 		$psql -f "$f" mailcarrier >/dev/null
 	done
-	dotnet build stubs/SqlServer -nologo -v q -o "$run/sqlserver" >/dev/null
+	dotnet build stubs/SqlServer -nologo -v q -o "$run/sqlserver" >"$run/build.log" || { cat "$run/build.log" >&2; exit 1; }
 	nohup dotnet "$run/sqlserver/SqlServer.dll" "$sqlport" "Host=127.0.0.1;Port=$pgport;Username=postgres;Database=mailcarrier" >"$run/sqlserver.log" 2>&1 &
 	echo $! >"$run/sqlserver.pid"
 	for _ in $(seq 100); do

@@ -172,18 +172,18 @@ BEGIN
     userId, dbo.McMailboxMsgCond(subQuery));
 END $$;
 
--- The new contact's id is the one row. pointer (the wrapper's ref text pointer) is taken as an
--- input only: the stand-in sends a row or output values, not both, so it comes back as sent
--- (NULL); AddContact with an image file needs it (see McAddressBookContactUpdate). nickName and
--- jobPager have no column: nothing reads them.
+-- The new contact's id comes as the one row (the cursor) and the text pointer of its picture
+-- as the wrapper's ref pointer. nickName and jobPager have no column: nothing reads them.
 CREATE FUNCTION dbo.McAddressBookContactInsert(folderId uuid, ctType integer, firstName text, lastName text,
     middleName text, displayName text, title text, nickName text, email text, homeStreet text, homeCity text,
     homeZipcode text, homeState text, homeCountry text, homePhone text, homeFax text, homeMobile text,
     homeWebPage text, jobStreet text, jobCity text, jobZipcode text, jobState text, jobCountry text,
     jobWebPage text, jobPhone text, jobFax text, jobPager text, jobCompany text, jobTitle text,
-    jobDepartment text, jobOffice text, memo text, email2 text, email3 text, birthday timestamp, pointer bytea)
-RETURNS TABLE (ct_id uuid)
-LANGUAGE sql AS $$
+    jobDepartment text, jobOffice text, memo text, email2 text, email3 text, birthday timestamp, INOUT pointer bytea,
+    OUT result refcursor)
+LANGUAGE plpgsql AS $$
+DECLARE id uuid;
+BEGIN
   INSERT INTO dbo.McAddressBookContact AS c (ct_id, bf_id, ct_type, ct_firstname, ct_lastname, ct_middlename,
       ct_display, ct_title, ct_email, ct_home_street, ct_home_city, ct_home_zipcode, ct_home_state,
       ct_home_country, ct_home_phone, ct_home_fax, ct_home_mobile, ct_home_webpage, ct_job_street,
@@ -193,8 +193,10 @@ LANGUAGE sql AS $$
       homeStreet, homeCity, homeZipcode, homeState, homeCountry, homePhone, homeFax, homeMobile, homeWebPage,
       jobStreet, jobCity, jobZipcode, jobState, jobCountry, jobWebPage, jobPhone, jobFax, jobCompany, jobTitle,
       jobDepartment, jobOffice, coalesce(memo, ''), email2, email3, birthday)
-  RETURNING c.ct_id;
-$$;
+  RETURNING c.ct_id INTO id;
+  pointer := uuid_send(id);
+  OPEN result FOR SELECT id AS ct_id;
+END $$;
 
 -- A NULL memo keeps the stored one (Contact.Update sends NULL for a memo never set). The picture
 -- is emptied, to be written again through the pointer handed back: an update without an image

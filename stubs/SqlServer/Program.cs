@@ -307,37 +307,31 @@ class TdsSession(TcpClient client, string pgConnString)
 		}
 		cmd.CommandText = $"SELECT * FROM dbo.\"{proname}\"({string.Join(", ", args)})";
 		bool hasOut = argModes.Any(m => m is "o" or "b");
-		if (cursors)
+		// Cursors give one result set each: those the function returns, or an OUT refcursor beside
+		// the output values (a result set and output parameters from one procedure).
+		NpgsqlTransaction? own = _tx == null && (cursors || argTypes.Contains("refcursor")) ? _pg.BeginTransaction() : null;
+		cmd.Transaction = _tx ?? own;
+		var cursorNames = new List<string>();
+		var values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+		using (var reader = cmd.ExecuteReader())
 		{
-			NpgsqlTransaction? own = _tx == null ? _pg.BeginTransaction() : null;
-			cmd.Transaction = _tx ?? own;
-			var names = new List<string>();
-			using (var reader = cmd.ExecuteReader())
-				while (reader.Read()) names.Add(reader.GetString(0));
-			foreach (string cursor in names)
-			{
-				using var fetch = new NpgsqlCommand($"FETCH ALL FROM \"{cursor.Replace("\"", "\"\"")}\"", _pg, cmd.Transaction);
-				using var reader = fetch.ExecuteReader();
-				SendResultSet(reader, TokDoneInProc);
-			}
-			own?.Commit();
-		}
-		else
-		{
-			using var reader = cmd.ExecuteReader();
-			if (hasOut)
-			{
-				var values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-				if (reader.Read())
-					for (int i = 0; i < reader.FieldCount; i++)
-						values[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
-				ReturnValues(parameters, values);
-				return;
-			}
-			if (reader.FieldCount > 0 && !(reader.FieldCount == 1 && reader.GetDataTypeName(0) == "void"))
+			if (cursors)
+				while (reader.Read()) cursorNames.Add(reader.GetString(0));
+			else if (hasOut && reader.Read())
+				for (int i = 0; i < reader.FieldCount; i++)
+					if (reader.GetDataTypeName(i) == "refcursor") cursorNames.Add(reader.GetString(i));
+					else values[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+			else if (!hasOut && reader.FieldCount > 0 && !(reader.FieldCount == 1 && reader.GetDataTypeName(0) == "void"))
 				SendResultSet(reader, TokDoneInProc);
 		}
-		ReturnValues(parameters, new Dictionary<string, object?>());
+		foreach (string cursor in cursorNames)
+		{
+			using var fetch = new NpgsqlCommand($"FETCH ALL FROM \"{cursor.Replace("\"", "\"\"")}\"", _pg, cmd.Transaction);
+			using var reader = fetch.ExecuteReader();
+			SendResultSet(reader, TokDoneInProc);
+		}
+		own?.Commit();
+		ReturnValues(parameters, values);
 	}
 
 	void ReturnValues(List<RpcParam> parameters, Dictionary<string, object?> values)
