@@ -53,9 +53,10 @@ LANGUAGE sql AS $$
   SELECT * FROM dbo.McAccessGroup WHERE dm_id = domainId;
 $$;
 
+-- A member already in the group stays (Organization.RebuildAccessGroup adds everyone again).
 CREATE FUNCTION dbo.McAccessGroupUserInsert(groupId uuid, userId uuid) RETURNS void
 LANGUAGE sql AS $$
-  INSERT INTO dbo.McAccessGroupUser (ag_id, du_id) VALUES (groupId, userId);
+  INSERT INTO dbo.McAccessGroupUser (ag_id, du_id) VALUES (groupId, userId) ON CONFLICT DO NOTHING;
 $$;
 
 CREATE FUNCTION dbo.McDomainUserInsert(domainId uuid, userId text, name text, password text,

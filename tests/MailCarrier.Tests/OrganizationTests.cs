@@ -146,6 +146,10 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(new[] { _ann, _bob }.OrderBy(g => g).ToArray(), group(_sales));
 			Assert.Equal(new[] { _bob }, group(_east));
 			Assert.Equal(new[] { _carl }, group(_dev));
+
+			// A second rebuild finds everyone in place already.
+			new Organization(_orId).RebuildAccessGroup();
+			Assert.Equal(new[] { _ann, _bob }.OrderBy(g => g).ToArray(), group(_sales));
 		}
 	}
 }
