@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
@@ -32,16 +30,10 @@ namespace TORVINIA.MailCarrier.Tests
 
 		static ApprovalTests()
 		{
-			// Under Mono, in xunit's AppDomain, System.Web puts its own configuration system in place the
-			// first time HttpUtility looks for its encoder or a Page is made, and appSettings (GlobalConfig)
-			// read empty from then on: HttpUtility gets an encoder (as in PermitSendTests), and the tests'
-			// appSettings are put back after the first Page (as in ConcurrentLoginTests, whose collection
-			// runs alone).
+			// HttpUtility gets an encoder (as in PermitSendTests), so it leaves the configuration alone,
+			// and the first Page is made with the appSettings kept (see TestData.KeepingAppSettings).
 			HttpEncoder.Current = new HttpEncoder();
-			NameValueCollection settings = new NameValueCollection(ConfigurationManager.AppSettings);
-			new Page();
-			foreach (string key in settings)
-				ConfigurationManager.AppSettings[key] = settings[key];
+			TestData.KeepingAppSettings(() => new Page());
 		}
 
 		public ApprovalTests()

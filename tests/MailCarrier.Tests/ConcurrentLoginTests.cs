@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
 using System.Web;
 using TORVINIA.MailCarrier.AuxLib;
@@ -9,7 +7,7 @@ using Xunit;
 namespace TORVINIA.MailCarrier.Tests
 {
 	/// <summary>Web login sessions (AuxLib.ConcurrentLogin) with PreventConcurrentLoginType 2 (App.config).
-	/// Alone, after the other tests: making an HttpRequest swaps the configuration system (see Request).</summary>
+	/// Alone, after the other tests: making an HttpRequest swaps the configuration system (see TestData.KeepingAppSettings).</summary>
 	[Collection("System.Web")]
 	public class ConcurrentLoginTests
 	{
@@ -74,16 +72,11 @@ namespace TORVINIA.MailCarrier.Tests
 		}
 
 		/// <summary>
-		/// A request as Mono can make one: Browser needs the request to have a context. Mono's System.Web, on
-		/// first use, puts its own configuration system in place, which in xunit's AppDomain (no entry
-		/// assembly) reads machine.config only; the tests' appSettings are put back into it.
+		/// A request as Mono can make one: Browser needs the request to have a context.
 		/// </summary>
 		static HttpRequest Request()
 		{
-			NameValueCollection settings = new NameValueCollection(ConfigurationManager.AppSettings);
-			HttpRequest request = new HttpRequest("login.aspx", "http://127.0.0.1/webmail/login.aspx", "");
-			foreach (string key in settings)
-				ConfigurationManager.AppSettings[key] = settings[key];
+			HttpRequest request = TestData.KeepingAppSettings(() => new HttpRequest("login.aspx", "http://127.0.0.1/webmail/login.aspx", ""));
 			new HttpContext(request, new HttpResponse(new StringWriter()));
 			return request;
 		}

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using TORVINIA.MailCarrier.StgBase;
@@ -47,6 +49,20 @@ namespace TORVINIA.MailCarrier.Tests
 			AuxLib.DomainUser users = new AuxLib.DomainUser(GlobalConfig.ConnString);
 			return users.CreateUser(domainId, userId, userId, "secret", Mcsp.UserForwardFlag.None, "", Mcsp.UserSpamFlag.None,
 				Mcsp.UserServiceFlag.WebMail, 1 << 20, 1 << 20, users.GetDomainUsersAccessGroup(domainId));
+		}
+
+		/// <summary>
+		/// Makes a System.Web object. Under Mono, in xunit's AppDomain (no entry assembly), System.Web
+		/// puts its own configuration system in place on first use, which reads machine.config only:
+		/// the tests' appSettings (GlobalConfig) are put back into it.
+		/// </summary>
+		public static T KeepingAppSettings<T>(Func<T> make)
+		{
+			NameValueCollection settings = new NameValueCollection(ConfigurationManager.AppSettings);
+			T made = make();
+			foreach (string key in settings)
+				ConfigurationManager.AppSettings[key] = settings[key];
+			return made;
 		}
 
 		public static object Scalar(string sql, params object[] values)
