@@ -39,7 +39,6 @@ namespace TORVINIA.MailCarrier.Tests
 		public ApprovalTests()
 		{
 			TestData.AddFileGroups();
-			Directory.CreateDirectory(GlobalConfig.WebTempPath);
 			_domain = TestData.CreateDomain();
 			_writer = TestData.CreateUser(_domain, "apvwriter");
 			_first = TestData.CreateUser(_domain, "apvfirst");

@@ -196,8 +196,7 @@ namespace TORVINIA.MailCarrier.Tests
 		[Fact]
 		public void ANoticeIsFiledUnreadIntoTheSubscribersInbox()
 		{
-			// SendMail4Comment's delivery, below its subscriber query (see the skipped test below).
-			Directory.CreateDirectory(GlobalConfig.WebTempPath);
+			// SendMail4Comment's delivery, below its subscriber query (the next test goes through the query).
 			object notice = Notice();
 			notice.GetType().GetMethod("SendMessage", BindingFlags.Instance | BindingFlags.NonPublic)
 				.Invoke(notice, new object[] { _kim, "lee@example.test", "Lee", "kim@example.test", "Kim", "[Board] first", "<p>Lee answered</p>" });
@@ -209,7 +208,6 @@ namespace TORVINIA.MailCarrier.Tests
 		[Fact]
 		public void CommentNoticesReachTheArticleWriterAndTheQuestionAuthor()
 		{
-			Directory.CreateDirectory(GlobalConfig.WebTempPath);
 			string template = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".html");
 			File.WriteAllText(template, "<html><head><title>[Board]</title></head><body><%comment_writer%> on <%title%> in <%boardname%></body></html>");
 			using (SqlConnection conn = Open())
