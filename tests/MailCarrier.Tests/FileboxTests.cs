@@ -27,11 +27,12 @@ namespace TORVINIA.MailCarrier.Tests
 			_projects = FileboxId(_kim, "Projects");
 			_shared = FileboxId(_lee, "Shared");
 			_private = FileboxId(_lee, "Private");
+			// A new filebox comes with its root folder.
+			_root = (Guid)TestData.Scalar("SELECT fd_id FROM dbo.McFileboxFolder WHERE fb_id = @p0 AND fd_parent = @p1", _projects, Guid.Empty);
 			using (SqlConnection conn = new SqlConnection(GlobalConfig.ConnString))
 			{
 				conn.Open();
 				Mcsp.McResourceDomainUserInsert(conn, null, _kim, _shared, (int)Filebox.RsAccessFlag.Download);
-				_root = Mcsp.McFileboxFolderInsert(conn, null, _projects, "Projects", Guid.Empty);
 				_docs = Mcsp.McFileboxFolderInsert(conn, null, _projects, "Docs", _root);
 			}
 		}
