@@ -43,6 +43,16 @@ CREATE TRIGGER McMailboxMsgRecount AFTER INSERT OR DELETE OR UPDATE OF md_id, mm
 
 ---- Mailboxes (M1)
 
+-- The mailboxes the user has rights on, his own and the shared ones (Mail.UserMailbox).
+CREATE FUNCTION dbo.McRsMailboxSelectByUser(userId uuid)
+RETURNS TABLE (resourceId uuid, mb_owner_id uuid, mb_name text, mb_desc text, mb_usedSize bigint, mb_resourceType integer,
+    accessFlag integer)
+LANGUAGE sql STABLE AS $$
+  SELECT b.mb_id, b.mb_owner_id, b.mb_name, coalesce(b.mb_desc, ''), b.mb_usedSize, b.mb_resourceType, r.accessFlag
+  FROM dbo.McRsMailbox b JOIN dbo.McResourceRightsOfUser(userId) r ON r.resourceId = b.mb_id
+  ORDER BY b.mb_order, b.mb_name;
+$$;
+
 CREATE FUNCTION dbo.McRsMailboxSelectById(id uuid) RETURNS SETOF dbo.McRsMailbox
 LANGUAGE sql STABLE AS $$
   SELECT * FROM dbo.McRsMailbox WHERE mb_id = id;
