@@ -112,10 +112,11 @@ LANGUAGE sql AS $$
   UPDATE dbo.McMailboxMsg SET md_id = folderId WHERE mm_id = id;
 $$;
 
--- The folder's unread messages, newest first (the Today page).
+-- The folder's unread messages received today (mm_rsTime is UTC), newest first (the Today page).
 CREATE FUNCTION dbo.McMailboxMsgSelect4Today(folderId uuid) RETURNS SETOF dbo.McMailboxMsg
 LANGUAGE sql STABLE AS $$
-  SELECT * FROM dbo.McMailboxMsg WHERE md_id = folderId AND mm_new <> 0 ORDER BY mm_rsTime DESC;
+  SELECT * FROM dbo.McMailboxMsg WHERE md_id = folderId AND mm_new <> 0 AND mm_rsTime >= (now() AT TIME ZONE 'UTC')::date
+  ORDER BY mm_rsTime DESC;
 $$;
 
 ---- Paged and searched message lists (M2, M3)
@@ -144,7 +145,7 @@ BEGIN
   RETURN (SELECT coalesce(bool_or(dbo.contains(v, query)), false) FROM jsonb_each_text(to_jsonb(cols)) j(k, v));
 END $$;
 
--- One page (from 1) of the messages of the folders that meet subQuery (NULL: all), in the order
+-- One page (from 1) of the messages of the folders that meet subQuery (NULL or '': all), in the order
 -- orderBy names: a cursor with the count of all of them, then one with the page. pnOwner not NULL
 -- stores the whole list in order as pnOwner's prev/next list.
 CREATE FUNCTION dbo.McMailboxMsgPage(folders uuid[], pnOwner uuid, page integer, pageSize integer, orderBy text, subQuery text)
@@ -158,7 +159,7 @@ DECLARE
       m.mm_msgFlag, m.mm_action, m.mm_actionTime, coalesce(m.mm_groupcode, m.mm_rsTime) AS mm_groupcode, m.mm_summary,
       m.mm_searchText, m.mm_searchTo, m.mm_searchCc
     FROM dbo.McMailboxMsg m JOIN dbo.McMailboxFolder f ON f.md_id = m.md_id WHERE m.md_id = ANY (%L::uuid[])) a WHERE %s',
-    orderBy, folders, coalesce(dbo.McMailboxMsgCond(subQuery), 'true'));
+    orderBy, folders, coalesce(nullif(dbo.McMailboxMsgCond(subQuery), ''), 'true'));
 BEGIN
   IF pnOwner IS NOT NULL THEN
     DELETE FROM dbo.McMailboxMsgPN WHERE pn_owner_id = pnOwner;
