@@ -23,7 +23,7 @@ LANGUAGE sql AS $$
   SELECT * FROM dbo.McFileGroup;
 $$;
 
--- No match gives NULL; the wrappers then use "application/octet-stream".
+-- No match gives NULL; the wrappers then use "application/octet-stream" (by extension) or "" (by type).
 CREATE FUNCTION dbo.McMimeMapSelectByExt(ext text, OUT mimeType text)
 LANGUAGE sql AS $$
   SELECT mime_type FROM dbo.McMimeMap WHERE lower(mime_ext) = lower(ext);

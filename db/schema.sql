@@ -139,3 +139,20 @@ CREATE TABLE dbo.McMimeMap (
   mime_ext  text PRIMARY KEY,
   mime_type text NOT NULL
 );
+
+INSERT INTO dbo.McMimeMap (mime_ext, mime_type) VALUES
+  ('.txt', 'text/plain'), ('.htm', 'text/html'), ('.html', 'text/html'), ('.css', 'text/css'), ('.csv', 'text/csv'),
+  ('.xml', 'text/xml'), ('.ics', 'text/calendar'), ('.vcf', 'text/x-vcard'), ('.eml', 'message/rfc822'),
+  ('.js', 'application/javascript'), ('.json', 'application/json'), ('.pdf', 'application/pdf'),
+  ('.rtf', 'application/rtf'), ('.zip', 'application/zip'), ('.gz', 'application/gzip'),
+  ('.7z', 'application/x-7z-compressed'), ('.rar', 'application/x-rar-compressed'), ('.tar', 'application/x-tar'),
+  ('.doc', 'application/msword'), ('.xls', 'application/vnd.ms-excel'),
+  ('.ppt', 'application/vnd.ms-powerpoint'),
+  ('.docx', 'application/vnd.openxmlformats-officedocument.wordprocessingml.document'),
+  ('.xlsx', 'application/vnd.openxmlformats-officedocument.spreadsheetml.sheet'),
+  ('.pptx', 'application/vnd.openxmlformats-officedocument.presentationml.presentation'),
+  ('.hwp', 'application/x-hwp'), ('.gif', 'image/gif'), ('.jpg', 'image/jpeg'), ('.jpeg', 'image/jpeg'),
+  ('.png', 'image/png'), ('.bmp', 'image/bmp'), ('.tif', 'image/tiff'), ('.tiff', 'image/tiff'), ('.ico', 'image/x-icon'),
+  ('.svg', 'image/svg+xml'), ('.mp3', 'audio/mpeg'), ('.wav', 'audio/x-wav'), ('.mid', 'audio/midi'),
+  ('.mp4', 'video/mp4'), ('.mpg', 'video/mpeg'), ('.mpeg', 'video/mpeg'), ('.avi', 'video/x-msvideo'),
+  ('.mov', 'video/quicktime'), ('.wmv', 'video/x-ms-wmv');

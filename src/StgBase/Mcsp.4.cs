@@ -639,7 +639,7 @@ namespace TORVINIA.MailCarrier.StgBase
 			SqlCommand cmd = SqlCommandGenerator.GenerateCommand(connection,
 				null, mimeType, ext);
 			cmd.ExecuteNonQuery();
-			ext = McspUtil.IsNull(cmd.Parameters["@Ext"].Value, "application/octet-stream");
+			ext = McspUtil.IsNull(cmd.Parameters["@Ext"].Value, "");
 		}
 
 		/// <summary>
