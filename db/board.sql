@@ -102,6 +102,15 @@ CREATE TABLE dbo.McFileboxFolder (
   fd_name   text NOT NULL
 );
 
+-- The system filebox (owned by no user): PermitSendEx.LoadConfig shows its usage, and its root
+-- folder takes the files MailboxFolder.RegisterImport stores.
+INSERT INTO dbo.McRsFilebox (fb_id, fb_owner_id, fb_name, fb_desc, fb_resourceType, fb_maxSize, fb_guestPermit, fb_guestPwd,
+    fb_guestAccess)
+  VALUES ('6ffb1f9e-30db-4e64-b2cd-4843959fb2ba', '00000000-0000-0000-0000-000000000000', 'System', '', 1, -1, 0, '', 0);
+INSERT INTO dbo.McFileboxFolder (fd_id, fb_id, fd_parent, fd_name)
+  VALUES ('d1195527-8790-43c5-926d-3718548502bb', '6ffb1f9e-30db-4e64-b2cd-4843959fb2ba', '00000000-0000-0000-0000-000000000000',
+    'System');
+
 -- A file: its data file is FileGroup.GetDataFilePath(fg_id, fl_id).
 CREATE TABLE dbo.McFileboxFile (
   fl_id         uuid PRIMARY KEY,
