@@ -94,6 +94,31 @@ namespace TORVINIA.MailCarrier.Tests
 		}
 
 		[Fact]
+		public void UserMailboxListsOwnAndSharedMailboxesWithTheirFolderTrees()
+		{
+			Guid max = TestData.CreateUser(TestData.CreateDomain(), "max"), shared = new MailboxFolder(MailboxFolder.GetRootFolderID(max, Mailbox.INBOX)).MailboxID;
+			using (SqlConnection conn = new SqlConnection(GlobalConfig.ConnString))
+			{
+				conn.Open();
+				Mcsp.McResourceDomainUserInsert(conn, null, _mia, shared, (int)Mailbox.RsAccessFlag.Read);
+			}
+			Guid work = new MailboxFolder(_inbox).CreateSubFolder("Work"), old = new MailboxFolder(work).CreateSubFolder("Old");
+			UserMailbox mine = new UserMailbox(_mia);
+
+			Assert.Equal(new[] { Mailbox.INBOX, Mailbox.SENTBOX, Mailbox.TEMPBOX, Mailbox.SPAMBOX, Mailbox.TRASHBOX }.OrderBy(x => x), mine.MyMailboxes.Select(x => x.Name).OrderBy(x => x));
+			Assert.Equal(new object[] { shared, max }, new object[] { mine.ShareMailboxes.Single().ID, mine.ShareMailboxes[0].OwnerID });
+			Assert.Same(mine.ShareMailboxes[0].RootFolder, mine.FindFolder(MailboxFolder.GetRootFolderID(max, Mailbox.INBOX)));
+			Mailbox inbox = mine.MyMailboxes.Single(x => x.Name == Mailbox.INBOX);
+			Assert.Equal(new object[] { _inbox, "Work", work }, new object[] { inbox.RootFolder.ID, inbox.RootFolder.SubFolders.Single().Name, mine.FindFolder(old).ParentID });
+			Assert.Same(inbox.RootFolder.SubFolders[0].SubFolders[0], mine.FindFolder(old));
+
+			MailboxFolder spam = mine.MyMailboxes.Single(x => x.Name == Mailbox.SPAMBOX).RootFolder;
+			Assert.Throws<ReservedNameException>(() => spam.Rename("Junk"));
+			Assert.Throws<ReservedNameException>(() => spam.Remove());
+			Assert.Equal(Mailbox.SPAMBOX, new MailboxFolder(spam.ID).Name);
+		}
+
+		[Fact]
 		public void FoldersAreCreatedRenamedFlaggedEmptiedAndRemoved()
 		{
 			Guid work = new MailboxFolder(_inbox).CreateSubFolder("Work");
@@ -103,6 +128,7 @@ namespace TORVINIA.MailCarrier.Tests
 			MailboxFolder job = new MailboxFolder(work);
 
 			Assert.Equal(new object[] { "Job", work, 2, 1 }, new object[] { job.Name, new MailboxFolder(old).ParentID, job.MessageCount, job.NewMessageCount });
+			Store(work, "yesterday", 24 * 60);
 			Assert.Equal(new[] { a }, job.GetNewMessages().Select(m => m.ID));
 
 			job.SetViewType(true);
@@ -116,7 +142,7 @@ namespace TORVINIA.MailCarrier.Tests
 			job.MoveAllMessagesToTrash(_mia);
 			new MailboxFolder(old).RemoveAllMessages();
 			Assert.Equal(new object[] { trash, trash, null }, new[] { a, b, c }.Select(FolderOf));
-			Assert.Equal(new[] { 2, 0 }, new[] { trash, work }.Select(id => new MailboxFolder(id).MessageCount));
+			Assert.Equal(new[] { 3, 0 }, new[] { trash, work }.Select(id => new MailboxFolder(id).MessageCount));
 
 			Guid d = Store(old, "d", 1);
 			new MailboxFolder(work).RemoveEx(_mia);
@@ -190,6 +216,9 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(1, total);
 #pragma warning disable 618
 			Assert.Equal(new[] { office, plan }, ids(folder.Search(1, 9, SortColumn.RecvTime, SortOrder.Descending, "Budget", false, out total)));
+			// no keyword: no condition
+			Assert.Equal(3, folder.Search(1, 9, SortColumn.RecvTime, SortOrder.Descending, "", false, out total).Length);
+			Assert.Equal(3, total);
 #pragma warning restore 618
 			Message[] withSub = folder.SearchExWithSubFolder(1, 1, SortColumn.RecvTime, SortOrder.Descending, Field.Subject, "budget", false, false, out total);
 			Assert.Equal(new object[] { 2, review, "Sub" }, new object[] { total, withSub.Single().ID, withSub[0].FolderName });

@@ -32,10 +32,10 @@ namespace TORVINIA.MailCarrier.Tests
 		[Fact]
 		public void AttachmentTypesComeFromTheMimeMap()
 		{
-			TestData.Scalar("INSERT INTO dbo.McMimeMap (mime_ext, mime_type) VALUES ('.pdf', 'application/pdf') ON CONFLICT DO NOTHING");
 			Assert.Equal("application/pdf", Attachment.GetContentTypeByFileName("Report.PDF"));
 			Assert.Equal("application/octet-stream", Attachment.GetContentTypeByFileName("notes.unknownext"));
 			Assert.Equal(".pdf", new Attachment("a.bin", "/tmp/a.bin", "application/pdf").GetExtension());
+			Assert.Equal("", new Attachment("a.bin", "/tmp/a.bin", "application/x-unknown").GetExtension());
 		}
 	}
 }
