@@ -309,7 +309,7 @@ class TdsSession(TcpClient client, string pgConnString)
 		bool hasOut = argModes.Any(m => m is "o" or "b");
 		// Cursors give one result set each: those the function returns, or an OUT refcursor beside
 		// the output values (a result set and output parameters from one procedure).
-		NpgsqlTransaction? own = _tx == null && (cursors || argTypes.Contains("refcursor")) ? _pg.BeginTransaction() : null;
+		using NpgsqlTransaction? own = _tx == null && (cursors || argTypes.Contains("refcursor")) ? _pg.BeginTransaction() : null;
 		cmd.Transaction = _tx ?? own;
 		var cursorNames = new List<string>();
 		var values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
