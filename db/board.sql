@@ -230,16 +230,14 @@ LANGUAGE sql AS $$
   SELECT dbo.McBoardThreadPage(userId, 'bt_read = 0', page, pageSize);
 $$;
 
--- subQuery is Board.GetSearchQuery's T-SQL condition: its LIKE patterns are taken without case, as
--- SQL Server's collation does, with McspUtil.GetKeyword4Like's [%] [_] [[] escapes; CONTAINS is
--- dbo.contains below. Boards flagged ExcludeFromGlobalSearch are left out.
+-- subQuery is Board.GetSearchQuery's T-SQL condition, made PostgreSQL's by dbo.McMailboxMsgCond
+-- (mailbox.sql); CONTAINS is dbo.contains below. Boards flagged ExcludeFromGlobalSearch are left out.
 CREATE FUNCTION dbo.McBoardAllSearchThreadSelectPage(userId uuid, page integer, pageSize integer, subQuery text)
 RETURNS SETOF refcursor
-LANGUAGE sql AS $$
-  SELECT dbo.McBoardThreadPage(userId, '(b_flag & 4) = 0 AND ' ||
-    replace(replace(replace(replace(subQuery, ' LIKE ''', ' ILIKE '''), '[%]', '\%'), '[_]', '\_'), '[[]', '['),
-    page, pageSize);
-$$;
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN QUERY SELECT dbo.McBoardThreadPage(userId, '(b_flag & 4) = 0 AND ' || dbo.McMailboxMsgCond(subQuery), page, pageSize);
+END $$;
 
 -- SQL Server's full-text CONTAINS(column, '"word*"') as McspUtil.GetKeyword4FullText words it:
 -- the word found anywhere in the column, without case.

@@ -423,6 +423,8 @@ class TdsSession(TcpClient client, string pgConnString)
 		sql = Regex.Replace(sql, @"^\s*exec(?:ute)?\s+([\w.]+)\s*(.*?)\s*;?\s*$", "SELECT * FROM $1($2)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		// T-SQL's COUNT is an int.
 		sql = Regex.Replace(sql, @"\bCOUNT\s*\(([^()]*)\)", "CAST(COUNT($1) AS int)", RegexOptions.IgnoreCase);
+		// LIKE without case, as the collation announced at login (Korean_Wansung_CI_AS); string literals stay.
+		sql = Regex.Replace(sql, @"'(?:[^']|'')*'|\bLIKE\b", m => m.Value.StartsWith('\'') ? m.Value : "ILIKE", RegexOptions.IgnoreCase);
 		return sql;
 	}
 
