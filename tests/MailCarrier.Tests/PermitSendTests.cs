@@ -203,6 +203,7 @@ namespace TORVINIA.MailCarrier.Tests
 				Assert.Equal(new[] { "Budget" }, Column(_ps.PsConfirmListSelectByConfirmer(conn, _approver, "ListWait", "", ""), "cl_subject"));
 				Assert.Equal(2, _ps.PsConfirmListSelectByConfirmer(conn, _approver, "ListAll", "", "").Tables[0].Rows.Count);
 				Assert.Equal(new[] { "Lunch" }, Column(_ps.PsConfirmListSelectByConfirmer(conn, _approver, "ListAll", "receiver", "park"), "cl_subject"));
+				Assert.Equal(new[] { "Budget" }, Column(_ps.PsConfirmListSelectByConfirmer(conn, _approver, "ListAll", "subject", "budget"), "cl_subject"));
 				Assert.Empty(Column(_ps.PsConfirmListSelectByConfirmer(conn, _approver, "ListWait", "subject", "Lun"), "cl_subject"));
 
 				DataSet mine = _ps.PsConfirmListSelectBySender(conn, _sender, "subject", "u");

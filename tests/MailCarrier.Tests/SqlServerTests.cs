@@ -30,6 +30,17 @@ namespace TORVINIA.MailCarrier.Tests
 		}
 
 		[Fact]
+		public void AFailedSearchLeavesItsConnectionUsable()
+		{
+			using (SqlConnection conn = new SqlConnection(GlobalConfig.ConnString))
+			{
+				conn.Open();
+				Assert.Throws<SqlException>(() => Mcsp.McMailboxMsgSelectPage(conn, Guid.NewGuid(), 1, 10, "mm_rsTime", "(no_such_column = 1)"));
+				Assert.Equal(0, Mcsp.McMailboxMsgSelectPage(conn, Guid.NewGuid(), 1, 10, "mm_rsTime", "").Tables[0].Rows[0][0]);
+			}
+		}
+
+		[Fact]
 		public void AttachmentTypesComeFromTheMimeMap()
 		{
 			Assert.Equal("application/pdf", Attachment.GetContentTypeByFileName("Report.PDF"));
