@@ -325,6 +325,7 @@ namespace TORVINIA.MailCarrier.Tests
 			kim.JobDepartment = "영업";
 			kim.Title = "Director";
 			kim.Memo = "first line\r\nsecond, line";
+			kim.Birthday = new DateTime(1980, 4, 12);
 			ContactData.Add(source, kim);
 			ContactData.Add(source, ContactData.Person("Park", "park@example.test"));
 			ContactData.Add(source, new Contact { DisplayName = "Team" }, 2);
@@ -337,8 +338,8 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(3, File.ReadAllLines(first).Length - 1);	// header, Park, and Kim's two lines
 			Assert.Equal(File.ReadAllText(first), File.ReadAllText(second));
 			Contact back = new AddressBookFolder(copy).GetContacts("ct_email = 'kim@example.test'", "").Single();
-			Assert.Equal(new object[] { "김민수", "민수", "김", "minsu@example.test", "Acme, \"Korea\"", "영업", "Director", "1 Main St", "Seoul", "first line\r\nsecond, line" },
-				new object[] { back.DisplayName, back.FirstName, back.LastName, back.Email2, back.JobCompany, back.JobDepartment, back.Title, back.HomeStreet, back.HomeCity, back.Memo });
+			Assert.Equal(new object[] { "김민수", "민수", "김", "minsu@example.test", "Acme, \"Korea\"", "영업", "Director", "1 Main St", "Seoul", "first line\r\nsecond, line", new DateTime(1980, 4, 12) },
+				new object[] { back.DisplayName, back.FirstName, back.LastName, back.Email2, back.JobCompany, back.JobDepartment, back.Title, back.HomeStreet, back.HomeCity, back.Memo, back.Birthday });
 		}
 
 		// K7

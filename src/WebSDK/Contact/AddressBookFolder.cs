@@ -424,6 +424,8 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
                     contact.JobDepartment = (string)dr["ct_job_department"];
                     contact.JobOffice = (string)dr["ct_job_office"];
                     contact.Memo = (string)dr["ct_memo"];
+                    if (!McspUtil.IsNull(dr["ct_birthday"]))
+                        contact.Birthday = (DateTime)dr["ct_birthday"];
                     contact.ExistImage = ((int)dr["imglen"] > 1);
 
                     contacts[i] = contact;
