@@ -7,8 +7,9 @@ using System.Text;
 namespace TORVINIA.MailCarrier.AuxNet
 {
 	/// <summary>
-	/// Reads and writes one contact as a vCard (.vcf) file. Save writes vCard 3.0 in UTF-8 without
-	/// a BOM, CRLF lines folded at 75 octets. Load reads the first card of a file and also takes
+	/// Reads and writes one contact as a vCard (.vcf) file. Save writes vCard 3.0 as ASCII text, a
+	/// value outside ASCII as vCard 2.1 does (UTF-8, QUOTED-PRINTABLE), CRLF lines folded at 75
+	/// octets. Load reads the first card of a file and also takes
 	/// vCard 2.1 (bare type words, QUOTED-PRINTABLE, CHARSET) and group prefixes ("item1.TEL").
 	/// Structured values use ';' between parts: Name "last;first;middle;prefix;suffix" (trailing
 	/// empty parts dropped on Load), Organization "company;department", AddressHome/AddressWork
@@ -431,10 +432,29 @@ namespace TORVINIA.MailCarrier.AuxNet
 		}
 
 		// Appends one content line with CRLF, folded so no line passes 75 UTF-8 octets; a
-		// surrogate pair is never split.
+		// surrogate pair is never split. A line outside ASCII gets its value in UTF-8
+		// QUOTED-PRINTABLE, folded by soft line breaks ('=' at the end) between encoded octets.
 		private static void AddLine(StringBuilder sb, string line)
 		{
 			int octets = 0;
+
+			if(Encoding.UTF8.GetByteCount(line) > line.Length)
+			{
+				int colon = line.IndexOf(':');
+				string qp = line.Substring(0, colon) + ";CHARSET=UTF-8;ENCODING=QUOTED-PRINTABLE:";
+				foreach(byte b in Encoding.UTF8.GetBytes(line.Substring(colon + 1)))
+				{
+					string s = (b > 32 && b < 127 && b != '=') ? ((char)b).ToString() : "=" + b.ToString("X2");
+					if(qp.Length + s.Length > 74)
+					{
+						sb.Append(qp + "=\r\n");
+						qp = "";
+					}
+					qp += s;
+				}
+				sb.Append(qp + "\r\n");
+				return;
+			}
 
 			for(int i = 0; i < line.Length; i++)
 			{

@@ -94,7 +94,7 @@ namespace TORVINIA.MailCarrier.Tests
 				"<displayname x=\"20\" y=\"20\" font-face=\"DejaVu Sans\" font-size=\"24\" font-style=\"bold\" fore-color=\"#202020\"/>" +
 				"<email x=\"280\" y=\"140\" font-face=\"DejaVu Sans\" font-size=\"12\" align=\"right\" format=\"E-mail: {0}\"/></namecard>";
 			TestData.Scalar("INSERT INTO dbo.McDomainNameCard (dm_id, nc_xml, nc_bgimage) VALUES (@p0, @p1, @p2)", domainId, layout, Png(300, 180));
-			Contact kim = new Contact { DisplayName = "Kim Minsu", LastName = "Kim", FirstName = "Minsu", Email = "kim@example.test", JobCompany = "Acme" };
+			Contact kim = new Contact { DisplayName = "Kim Minsu", LastName = "Kim", FirstName = "Minsu", Email = "kim@example.test", JobCompany = "에이씨미" };
 
 			NameCard card = new NameCard();
 			Assert.True(card.CreateFromContact(domainId, "kim", kim));
