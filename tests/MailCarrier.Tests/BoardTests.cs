@@ -27,7 +27,7 @@ namespace TORVINIA.MailCarrier.Tests
 			using (SqlConnection conn = Open())
 			{
 				_general = Mcsp.McRsBoardInsert2(conn, null, _domain, "", "General", "", 1, (int)Board.BoardType.General, 0, 0);
-				_qna = Mcsp.McRsBoardInsert2(conn, null, _domain, "", "Q&A", "", 1, 2, 0, 0);
+				_qna = Mcsp.McRsBoardInsert2(conn, null, _domain, "Help", "Q&A", "questions", 1, 2, 0, 0);
 				_hidden = Mcsp.McRsBoardInsert2(conn, null, _domain, "", "Hidden", "", 1, (int)Board.BoardType.General, 0, 0);
 				Mcsp.McResourceDomainUserInsert(conn, null, _kim, _general, (int)Board.RsAccessFlag.Read);
 				Mcsp.McResourceDomainUserInsert(conn, null, _kim, _qna, (int)Board.RsAccessFlag.Read);
@@ -61,6 +61,10 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(new[] { _general, _qna }, boards.ShareBoards.Select(b => b.ID));
 			Assert.Equal(new[] { _general }, new UserBoard(_kim).ShareGeneralBoards.Select(b => b.ID));
 			Assert.Equal(new[] { _qna }, new UserBoard(_kim).SubscribedBoards.Select(b => b.ID));
+			Board qna = boards.ShareBoards[1];
+			Assert.Equal(new object[] { "Q&A", "", (Board.BoardType)2, 0L, 1, Board.RsAccessFlag.Read, Board.BoardFlag.None, "Help", 1, "questions" },
+				new object[] { qna.Name, qna.Description, qna.Type, qna.SpaceUsed, qna.ArticleCount, qna.AccessFlag, qna.Flag, qna.FolderName, qna.UnreadCount,
+					new UserBoard(_kim).SubscribedBoards[0].Description });
 
 			Article[] page1 = boards.GetAllRecentArticles(7, 1, 2, out total);
 			Assert.Equal(3, total);

@@ -51,6 +51,9 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Contains(_projects, boxes.MyFileboxes.Select(f => f.ID));
 			Assert.Equal(new[] { _shared }, boxes.ShareFileboxes.Select(f => f.ID));
 			Filebox projects = boxes.MyFileboxes.Single(f => f.ID == _projects);
+			Assert.Equal(new object[] { "Projects", "kim's", 0L, 0, -1L, Filebox.RsAccessFlag.All, Mcsp.ResourceType.User, "Projects", "Docs" },
+				new object[] { projects.Name, projects.Description, projects.SpaceUsed, projects.FileCount, projects.SpaceAllowed, projects.AccessFlag,
+					projects.ResourceType, projects.RootFolder.Name, projects.RootFolder.SubFolders[0].Name });
 			Assert.Same(projects.RootFolder, boxes.FindFolder(_root));
 			Assert.Same(projects, boxes.FindFolder(_root).RelatedFilebox);
 			Assert.Equal(_docs, boxes.FindFolder(_docs).ID);

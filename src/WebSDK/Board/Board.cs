@@ -56,6 +56,51 @@ namespace TORVINIA.MailCarrier.WebSDK.Board
       get { return _id; }
     }
 
+    public string Name
+    {
+      get { return _name; }
+    }
+
+    public string Description
+    {
+      get { return _desc; }
+    }
+
+    public BoardType Type
+    {
+      get { return _boardType; }
+    }
+
+    public long SpaceUsed
+    {
+      get { return _usedSize; }
+    }
+
+    public int ArticleCount
+    {
+      get { return _articleNum; }
+    }
+
+    public RsAccessFlag AccessFlag
+    {
+      get { return _accessFlag; }
+    }
+
+    public BoardFlag Flag
+    {
+      get { return _flag; }
+    }
+
+    public string FolderName
+    {
+      get { return _folderName; }
+    }
+
+    public int UnreadCount
+    {
+      get { return _unreadCount; }
+    }
+
     internal void SetUnreadCount(int count)
     {
       _unreadCount = count;

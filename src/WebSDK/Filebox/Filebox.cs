@@ -51,6 +51,41 @@ namespace TORVINIA.MailCarrier.WebSDK.Filebox
             get { return _id; }
         }
 
+        public string Name
+        {
+            get { return _name; }
+        }
+
+        public string Description
+        {
+            get { return _desc; }
+        }
+
+        public long SpaceUsed
+        {
+            get { return _usedSize; }
+        }
+
+        public int FileCount
+        {
+            get { return _fileNum; }
+        }
+
+        public long SpaceAllowed
+        {
+            get { return _maxSize; }
+        }
+
+        public RsAccessFlag AccessFlag
+        {
+            get { return _accessFlag; }
+        }
+
+        public Mcsp.ResourceType ResourceType
+        {
+            get { return _resourceType; }
+        }
+
         public FileboxFolder RootFolder
         {
             get { return _rootFolder; }

@@ -31,6 +31,11 @@ namespace TORVINIA.MailCarrier.WebSDK.Filebox
             get { return _id; }
         }
 
+        public string Name
+        {
+            get { return _name; }
+        }
+
         public FileboxFolder[] SubFolders
         {
             get { return _subFolders; }
