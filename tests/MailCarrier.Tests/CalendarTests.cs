@@ -303,6 +303,7 @@ namespace TORVINIA.MailCarrier.Tests
 		[InlineData(RType.EveryWeek, 1, 0x2 | 0x8, 1, 0, 0, 2, "2030-01-07 | 2030-01-09 | 2030-01-14 | 2030-01-16")]	// weeks, not days
 		[InlineData(RType.EveryMonth, 2, 0, 1, 0, 7, 3, "2030-01-07 | 2030-03-07 | 2030-05-07")]
 		[InlineData(RType.EveryMonthDay, 1, 0x2, 5, 0, 0, 2, "2030-01-28 | 2030-02-25")]				// last Monday
+		[InlineData(RType.EveryMonthDay, 1, 0x20, 5, 0, 0, 2, "2030-01-25 | 2030-02-22")]			// last Friday
 		[InlineData(RType.EveryYear, 1, 0, 1, 1, 7, 2, "2030-01-07 | 2031-01-07")]
 		[InlineData(RType.EveryYearDay, 1, 0x2, 1, 1, 0, 3, "2030-01-07 | 2031-01-06 | 2032-01-05")]	// first Monday of January
 		public void ASeriesEndsAfterItsOccurrences(RType type, int interval, int dayOfWeek, int week, int month, int day, int occurrences, string expected)
@@ -323,6 +324,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Guid cal = CalendarData.MyCalendar(TestData.CreateUser(TestData.CreateDomain(), "ann"));
 			McCalendar calendar = new McCalendar(cal);
 			CalendarData.Store(cal, CalendarData.Series("31st", RType.EveryMonth, new DateTime(2030, 1, 31, 12, 0, 0), 60, 1, 0, 1, 0, 31));
+			CalendarData.Store(cal, CalendarData.Series("last Friday of April", RType.EveryYearDay, new DateTime(2030, 4, 1, 9, 0, 0), 60, 1, 0x20, 5, 4));
 			RecurrentAppointment night = CalendarData.Series("night", RType.EveryDay, new DateTime(2030, 1, 1, 23, 0, 0), 120);
 			night.RecurrentFinish.Type = RecurrentFinish.FinishType.Until;
 			night.RecurrentFinish.Until = new DateTime(2030, 6, 1);
@@ -334,6 +336,7 @@ namespace TORVINIA.MailCarrier.Tests
 
 			Assert.Equal("02-28 12:00 31st", List(calendar.GetAppointments(new DateTime(2030, 2, 28, 11, 0, 0), new DateTime(2030, 2, 28, 13, 0, 0))));
 			Assert.Equal("04-30 12:00 31st", List(calendar.GetAppointments(new DateTime(2030, 4, 30, 11, 0, 0), new DateTime(2030, 4, 30, 13, 0, 0))));
+			Assert.Equal("04-26 09:00 last Friday of April", List(calendar.GetAppointments(new DateTime(2030, 4, 26, 8, 0, 0), new DateTime(2030, 4, 26, 10, 0, 0))));
 			// the night before reaches past midnight; the one moved away from the 29th stays away
 			Assert.Equal("04-28 23:00 night", List(calendar.GetAppointments(new DateTime(2030, 4, 29), new DateTime(2030, 4, 29, 23, 30, 0))));
 			Assert.Equal("05-31 23:00 night", List(calendar.GetAppointments(new DateTime(2030, 5, 31, 22, 0, 0), new DateTime(2030, 6, 3))));

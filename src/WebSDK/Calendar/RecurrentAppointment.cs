@@ -1237,9 +1237,9 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
             }
             else
             {
-                beginStart = beginStart.AddDays(-1);
-                int span2 = (int)dayOfWeek - (int)beginStart.DayOfWeek; // 最終週
-                beginStart = beginStart.AddDays(span2);
+                beginStart = beginStart.AddMonths(1).AddDays(-1);
+                int span2 = ((int)beginStart.DayOfWeek - (int)dayOfWeek + 7) % 7; // 最終週
+                beginStart = beginStart.AddDays(-span2);
             }
             TimeSpan span = beginStart - this.BeginTime;
             DateTime endStart = this.EndTime.AddMinutes(span.TotalMinutes);
@@ -1501,10 +1501,10 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
                 else
                 {
                     // 最終周の対象月末日
-                    target = target.AddDays(-1);
-                    int span1 = (int)dayOfWeek - (int)target.DayOfWeek;
+                    target = target.AddMonths(1).AddDays(-1);
+                    int span1 = ((int)target.DayOfWeek - (int)dayOfWeek + 7) % 7;
                     // 対象日へ
-                    target = target.AddDays(span1);
+                    target = target.AddDays(-span1);
                 }
 
                 // The end keeps the series duration by moving EndTime by the same offset.
