@@ -124,7 +124,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Guid work = new MailboxFolder(_inbox).CreateSubFolder("Work");
 			Guid old = new MailboxFolder(work).CreateSubFolder("Old");
 			new MailboxFolder(work).Rename("Job");
-			Guid a = Store(work, "a", 3), b = Store(work, "b", 2, read: true), c = Store(old, "c", 1);
+			Guid a = Store(work, "a", 0), b = Store(work, "b", 2, read: true), c = Store(old, "c", 1);
 			MailboxFolder job = new MailboxFolder(work);
 
 			Assert.Equal(new object[] { "Job", work, 2, 1 }, new object[] { job.Name, new MailboxFolder(old).ParentID, job.MessageCount, job.NewMessageCount });
