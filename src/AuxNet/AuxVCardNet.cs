@@ -431,9 +431,9 @@ namespace TORVINIA.MailCarrier.AuxNet
 			return string.Join(";", list.ToArray());
 		}
 
-		// Appends one content line with CRLF, folded so no line passes 75 UTF-8 octets; a
-		// surrogate pair is never split. A line outside ASCII gets its value in UTF-8
-		// QUOTED-PRINTABLE, folded by soft line breaks ('=' at the end) between encoded octets.
+		// Appends one content line with CRLF. An ASCII line is folded so no line passes 75 octets; a
+		// line outside ASCII gets its value in UTF-8 QUOTED-PRINTABLE, folded by soft line breaks
+		// ('=' at the end) between encoded octets.
 		private static void AddLine(StringBuilder sb, string line)
 		{
 			int octets = 0;
@@ -458,15 +458,13 @@ namespace TORVINIA.MailCarrier.AuxNet
 
 			for(int i = 0; i < line.Length; i++)
 			{
-				char c = line[i];
-				int n = (c < 0x80) ? 1 : (c < 0x800) ? 2 : char.IsHighSurrogate(c) ? 4 : char.IsLowSurrogate(c) ? 0 : 3;
-				if(octets + n > 75)
+				if(octets == 75)
 				{
 					sb.Append("\r\n ");
 					octets = 1;
 				}
-				sb.Append(c);
-				octets += n;
+				sb.Append(line[i]);
+				octets++;
 			}
 
 			sb.Append("\r\n");
