@@ -205,8 +205,8 @@ namespace TORVINIA.MailCarrier.AuxLib
 
             string strCode = response.Substring(i, j - i);
             retCode = (EnumResponseCode)Int32.Parse(strCode);
-            // With no space after the code, j equals the length and Substring(j + 1) throws.
-            retMsg = response.Substring(j + 1);
+            // With no space after the code, j equals the length and the message is empty.
+            retMsg = j < response.Length ? response.Substring(j + 1) : "";
             retMsg = retMsg.TrimEnd('\r', '\n');
 
             return bOK;
