@@ -35,8 +35,7 @@ namespace TORVINIA.MailCarrier.AuxLib
 
         /// <summary>
         /// Returns Guid.Empty when the id is already used by a mailing list or a user. After a
-        /// SqlException it returns the id of an insert that was rolled back, or Empty if the insert
-        /// never ran.
+        /// SqlException it returns Empty.
         /// </summary>
         public Guid CreateUser(Guid domainId, string userId, string userName, string password, Mcsp.UserForwardFlag fwFlag,
             string fwList, Mcsp.UserSpamFlag spamFlag, Mcsp.UserServiceFlag svcFlag, long mboxSize, long fboxSize, 
@@ -111,6 +110,7 @@ namespace TORVINIA.MailCarrier.AuxLib
             {
                 if (tran != null)
                     tran.Rollback();
+                du_id = Guid.Empty;
             }
             finally
             {
