@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -137,9 +138,30 @@ namespace TORVINIA.MailCarrier.AuxLib
                 html = EraseWords(html, RE_BODY_END);
             }
             html = EraseWords(html, RE_SCRIPT_START, RE_SCRIPT_END);
+            html = EraseWords(html, RE_SCRIPT_START);
+            html = EraseWords(html, RE_IFRAME_START, RE_IFRAME_END);
+            html = EraseWords(html, RE_IFRAME);
+            html = EraseWords(html, RE_OBJECT);
+            html = EraseWords(html, RE_EMBED);
+            html = EraseWords(html, RE_APPLET);
             html = EraseWords(html, RE_BASE);
+            html = ReplaceWords(html, @"<[a-z](?:""[^""]*""|'[^']*'|[^'"">])*>", new ReplaceDelegate(RemoveActiveAttributes));
             html = ReplaceWords(html, RE_LINK, new ReplaceDelegate(ReplaceLinkTarget));
             return html;
+        }
+
+        private string RemoveActiveAttributes(string text)
+        {
+            return Regex.Replace(text, @"(?<=[\s/""'])([^\s/>=""']+)\s*=\s*(""[^""]*""|'[^']*'|[^\s>]*)", new MatchEvaluator(ReplaceActiveAttribute), RegexOptions.IgnoreCase);
+        }
+
+        private string ReplaceActiveAttribute(Match m)
+        {
+            if (m.Groups[1].Value.ToLower().StartsWith("on")) return "";
+            string value = Regex.Replace(m.Groups[2].Value, @"(&#\d+)(?![\d;])|(&#x[0-9a-f]+)(?![0-9a-f;])", "$1$2;", RegexOptions.IgnoreCase);
+            value = WebUtility.HtmlDecode(value);
+            value = Regex.Replace(value, @"&[a-z]+;|[\x00-\x20""']", "", RegexOptions.IgnoreCase).ToLower();
+            return (value.StartsWith("javascript:") || value.StartsWith("vbscript:")) ? "" : m.Value;
         }
 
         public string StripImageTag(string html)
