@@ -27,7 +27,9 @@ namespace TORVINIA.MailCarrier.AuxLib
         public Boolean Pass(String ip)
         {
             Boolean pass = true;
-            Int32 num = BitConverter.ToInt32(IPAddress.Parse(ip).GetAddressBytes(), 0);
+            IPAddress address = IPAddress.Parse(ip);
+            if (address.IsIPv4MappedToIPv6) address = address.MapToIPv4();
+            Int32 num = BitConverter.ToInt32(address.GetAddressBytes(), 0);
             foreach (var item in _filters)
             {
                 if ((num & item.Mask) == (item.IP & item.Mask))
