@@ -47,7 +47,7 @@ namespace TORVINIA.MailCarrier.AuxLib
                     var addr = ip2.Split(new Char[] { '/' });
                     if (addr.Length == 2)
                     {
-                        AddIp(addr[0].Trim(), addr[1].Trim());
+                        AddIp(addr[0].Trim(), MaskOf(addr[1].Trim()));
                     }
                 }
                 else if (ip2.IndexOf('~') > 0)
@@ -63,6 +63,20 @@ namespace TORVINIA.MailCarrier.AuxLib
                     AddIp(ip2);
                 }
             }
+        }
+
+        /// <summary>
+        /// The dotted mask of a prefix length ("24" gives "255.255.255.0"); a dotted mask comes back as it is.
+        /// </summary>
+        internal static String MaskOf(String mask)
+        {
+            Int32 bits;
+            if (Int32.TryParse(mask, out bits) && bits >= 0 && bits <= 32)
+            {
+                UInt32 m = bits == 0 ? 0 : UInt32.MaxValue << (32 - bits);
+                mask = new IPAddress(BitConverter.GetBytes(m).Reverse().ToArray()).ToString();
+            }
+            return mask;
         }
 
         public void AddIp(String ip)
