@@ -662,13 +662,13 @@ namespace TORVINIA.MailCarrier.AuxLib
 			// display name.
 			if (c.SurName.Length == 0) c.SurName = c.DisplayName; // 省略 lastname 時用 display 替代
 			c.GivenName = (string)row["ct_firstname"];
-			// Columns and contact fields are paired as shown: city goes to StateProvince, state to
-			// StreetAddress and street to PostalAddress. Keep these pairings in mind before
+			// Columns and contact fields are paired as shown: state goes to StateProvince, street to
+			// StreetAddress and city to PostalAddress. Keep these pairings in mind before
 			// reordering.
 			c.PostalCode = (string)row["ct_job_zipcode"];
-			c.StateProvince = (string)row["ct_job_city"];
-			c.StreetAddress = (string)row["ct_job_state"];
-			c.PostalAddress = (string)row["ct_job_street"];
+			c.StateProvince = (string)row["ct_job_state"];
+			c.StreetAddress = (string)row["ct_job_street"];
+			c.PostalAddress = (string)row["ct_job_city"];
 			c.Company = (string)row["ct_job_company"];
 			c.Title = (string)row["ct_job_title"];
 			c.OU = (string)row["ct_job_department"];

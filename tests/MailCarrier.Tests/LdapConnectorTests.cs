@@ -132,7 +132,9 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal("Hal", Slapd.Value(dn, "givenName"));
 			Assert.Equal("Acme", Slapd.Value(dn, "o"));
 			Assert.Equal("+1 555 0100", Slapd.Value(dn, "telephoneNumber"));
-			Assert.Equal("1 Main St$Suite 2", Slapd.Value(dn, "postalAddress"));
+			Assert.Equal("IL", Slapd.Value(dn, "st"));
+			Assert.Equal("1 Main St\nSuite 2", Slapd.Value(dn, "street"));
+			Assert.Equal("Springfield", Slapd.Value(dn, "postalAddress"));
 
 			TestData.Scalar("UPDATE dbo.McAddressBookContact SET ct_display = 'Harold Ives', ct_job_phone = '' WHERE ct_id = @p0", contactId);
 			ldap = Connector(Guid.Empty);
@@ -281,7 +283,7 @@ namespace TORVINIA.MailCarrier.Tests
 		{
 			Guid contactId = Guid.NewGuid();
 			TestData.Scalar("INSERT INTO dbo.McAddressBookContact (ct_id, bf_id, ct_firstname, ct_lastname, ct_display, ct_email," +
-				" ct_job_company, ct_job_phone, ct_job_street) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, 'Acme', '+1 555 0100', @p6)",
+				" ct_job_company, ct_job_phone, ct_job_street, ct_job_city, ct_job_state) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, 'Acme', '+1 555 0100', @p6, 'Springfield', 'IL')",
 				contactId, folderId, firstName, lastName, (firstName + " " + lastName).Trim(), email, "1 Main St\nSuite 2");
 			return contactId;
 		}
