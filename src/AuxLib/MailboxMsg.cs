@@ -132,10 +132,12 @@ namespace TORVINIA.MailCarrier.AuxLib
                 string ccSearchText = GetRecipientSearchString(mailParser.Cc);
 
                 SqlConnection conn = new SqlConnection(_connString);
+                SqlTransaction trans = null;
                 try
                 {
                     conn.Open();
-                    Mcsp.McMailboxMsgInsert(conn, null, fgId, msgId, folderId, fromName, fromAddress, displayToList, priority, embededAttachCount,
+                    trans = conn.BeginTransaction();
+                    Mcsp.McMailboxMsgInsert(conn, trans, fgId, msgId, folderId, fromName, fromAddress, displayToList, priority, embededAttachCount,
                         (int)newMsg, sentTimeUTC, byteSize, Guid.Empty, subject, lineCount, (int)action, rdtUTC, SqlString.Null,
                         (SqlString)searchText,
                         (toSearchText != "") ? toSearchText : SqlString.Null,
@@ -149,25 +151,31 @@ namespace TORVINIA.MailCarrier.AuxLib
                             string messageId = mailParser.FindFieldValue("Message-ID:");
                             string inReplyTo = mailParser.FindFieldValue("In-Reply-To:");
                             if (messageId.Length > 0)
-                                Mcsp.McMessageId2MidInsert2(conn, null, _duId4InReplyToGroup, messageId, msgId, inReplyTo);
+                                Mcsp.McMessageId2MidInsert2(conn, trans, _duId4InReplyToGroup, messageId, msgId, inReplyTo);
                         }
                     }
                     else if (GlobalConfig.SchemaVersion >= 740)
                     {
                         string messageId = mailParser.FindFieldValue("Message-ID:");
                         if (messageId.Length > 0)
-                            Mcsp.McMessageId2MidInsert(conn, null, messageId, msgId);
+                            Mcsp.McMessageId2MidInsert(conn, trans, messageId, msgId);
                     }
 
                     if(GlobalConfig.SchemaVersion >= 744 && _duId4WebPush != Guid.Empty)
                     {
-                        Mcsp.WpuMailNotifyListInsert(conn, null, _duId4WebPush, msgId, sentTimeUTC, string.Format("{0}({1})", fromName, fromAddress), subject);
+                        Mcsp.WpuMailNotifyListInsert(conn, trans, _duId4WebPush, msgId, sentTimeUTC, string.Format("{0}({1})", fromName, fromAddress), subject);
                     }
 
+                    trans.Commit();
                     returnVal = true;
                 }
                 catch (SqlException ex)
                 {
+                    if (trans != null)
+                    {
+                        try { trans.Rollback(); }
+                        catch { }
+                    }
                     DeleteFile(newPath);
                     _errorMsg = string.Format("SaveIntoFolder:InnerSaveIntoFolder:{0}", ex.Message);
                 }
@@ -211,7 +219,15 @@ namespace TORVINIA.MailCarrier.AuxLib
                         embededAttachCount++;
                 }
 
-                DateTime sentTimeUTC = mailParser.SentTimeUTC;
+                DateTime sentTimeUTC;
+                try
+                {
+                    sentTimeUTC = mailParser.SentTimeUTC;
+                }
+                catch (Exception)
+                {
+                    sentTimeUTC = DateTime.Now.ToUniversalTime();
+                }
                 int lineCount = 0;
                 DateTime rdtUTC = DateTime.Now.ToUniversalTime();
                 int byteSize = (int)new FileInfo(newPath).Length;
@@ -248,7 +264,6 @@ namespace TORVINIA.MailCarrier.AuxLib
                 }
                 catch (SqlException ex)
                 {
-                    DeleteFile(newPath);
                     _errorMsg = string.Format("UpdateFromFolder:{0}", ex.Message);
                 }
                 finally
