@@ -223,9 +223,22 @@ namespace TORVINIA.MailCarrier.AuxLib
 							else
 							{
 								this.SplitTailBytes(buffer, ref bytes, tail);
+								int carry = 0;
+								if (buffer[bytes-1] == CR)
+									carry = 1;
+								else if (bytes >= 2 && buffer[bytes-2] == CR && buffer[bytes-1] == LF)
+									carry = 2;
 								this.RemoveStuffedByte(buffer, ref bytes);
-								fs.Write(buffer, 0, bytes);
+								fs.Write(buffer, 0, bytes - carry);
 								this.CopyTailBytes(buffer, ref bytes, tail);
+								if (carry > 0)
+								{
+									Buffer.BlockCopy(buffer, 0, buffer, carry, 4);
+									buffer[0] = CR;
+									if (carry == 2)
+										buffer[1] = LF;
+									bytes += carry;
+								}
 							}
 						}
 						readBytes = _stream.Read(buffer, bytes, buffer.Length - bytes);
