@@ -119,6 +119,8 @@ namespace TORVINIA.MailCarrier.AuxLib
 		
 		public bool GetFirstLogItem(ref RtLogPos logPos, ref RtLogItem item)
 		{
+			if (_pMap != IntPtr.Zero)
+				_queue = (TQueue)Marshal.PtrToStructure(_pMap, typeof(TQueue));
 			if (_queue._rear != -1)
 			{
 				logPos._pos = _queue._rear;
