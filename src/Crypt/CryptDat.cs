@@ -295,6 +295,9 @@ public class SingleSignOn {
 
 		if (CryptData.Decrypt(encToken, out decToken)) {
 			string[] token = decToken.Split('|');
+			if (token.Length < 3) {
+				return result;
+			}
 			string encTime = token[0];
 			mailAddress = token[1];
 			string md5test = token[2];
@@ -341,6 +344,9 @@ public class SingleSignOn {
 
 		if (CryptData.Decrypt(encToken, out decToken)) {
 			string[] token = decToken.Split('|');
+			if (token.Length < 4) {
+				return result;
+			}
 			string encTime = token[0];
 			mailAddress = token[1];
 			string pass = token[2];

@@ -53,6 +53,8 @@ namespace TORVINIA.MailCarrier.Tests
 			string tokenEx = SingleSignOn.GetLogonTokenEx("kim@example.test", 60, "secret");
 			Assert.True(SingleSignOn.IsValidLogonTokenEx("secret", tokenEx, out mail));
 			Assert.False(SingleSignOn.IsValidLogonTokenEx("guess", tokenEx, out mail));
+			Assert.False(SingleSignOn.IsValidLogonTokenEx("secret", token, out mail));
+			Assert.False(SingleSignOn.IsValidLogonToken(CryptData.Encrypt("kim@example.test"), out mail));
 		}
 	}
 }
