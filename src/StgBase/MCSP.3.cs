@@ -974,7 +974,11 @@ namespace TORVINIA.MailCarrier.StgBase
 			cmd.Parameters["@Path"].Value = path;
 			cmd.Parameters["@Weight"].Value = weight;
 
-			// No transaction is attached here, even though tran is accepted as a parameter.
+			if (tran != null) 
+			{
+				cmd.Transaction = tran;
+			}
+
 			cmd.ExecuteNonQuery();
 		}
 
