@@ -336,9 +336,13 @@ public class McspEx {
 		SqlConnection connection,
 		Guid duId)
 	{
+		bool opened = false;
 		try {
 			// 使うタイミングによってはクローズされているので
-			connection.Open();
+			if (connection.State == ConnectionState.Closed) {
+				connection.Open();
+				opened = true;
+			}
 			SqlCommand cmd = new SqlCommand(
 				"SELECT du_permitFboxSize FROM dbo.McDomainUser WHERE du_id=@duId",
 				connection);
@@ -347,7 +351,9 @@ public class McspEx {
 			Object result = cmd.ExecuteScalar();
 			return (result == null) ? 0 : (Int64) result;
 		} finally {
-			connection.Close();
+			if (opened) {
+				connection.Close();
+			}
 		}
 	}
 
