@@ -333,6 +333,11 @@ namespace TORVINIA.MailCarrier.StgBase
 				strRef += "@Ref" + i;
 			}
 
+			if(strRef.Length == 0)
+			{
+				strRef = "NULL";
+			}
+
 			// {0} takes the placeholder list built above. Results are limited to @DuId and put
 			// newest first by mm_rsTime.
 			string sql = string.Format(
@@ -375,6 +380,11 @@ namespace TORVINIA.MailCarrier.StgBase
 					strRef += ",";
 				}
 				strRef += "@Ref" + i;
+			}
+
+			if(strRef.Length == 0)
+			{
+				strRef = "NULL";
 			}
 
 			// This query goes one level further than a direct lookup. It finds the grp_id values
