@@ -818,21 +818,10 @@ namespace TORVINIA.MailCarrier.StgBase
 			Guid ortId
 		)
 		{
-			// SqlInt32.Null fills the view-order slot, so both overloads call the same
-			// four-parameter procedure. This overload sends a NULL view order, and what that does
-			// to the stored value is decided by the procedure.
-			SqlCommand command = SqlCommandGenerator.GenerateCommand(
-				connection,
-				null,
-				new object[] { id, name, ortId, SqlInt32.Null }
-			);
-
-			if (tran != null)
-			{
-				command.Transaction = tran;
-			}
-
-			command.ExecuteNonQuery();
+			// SqlInt32.Null is handed to the overload below for the view-order slot, so both
+			// overloads call the same four-parameter procedure. This overload sends a NULL view
+			// order, and what that does to the stored value is decided by the procedure.
+			McOrganizationUpdate2(connection, tran, id, name, ortId, SqlInt32.Null);
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
