@@ -174,7 +174,7 @@ namespace TORVINIA.MailCarrier.StgBase
 
         public static void McUserFilter2SequenceById(SqlConnection connection, Guid id, out int sequence)
         {
-            SqlCommand cmd = new SqlCommand("SELECT uf_sequence FROM dbo.McUserFilter WHERE uf_id=@Id", connection)
+            SqlCommand cmd = new SqlCommand("SELECT uf_sequence FROM dbo.McUserFilter2 WHERE uf_id=@Id", connection)
             {
                 Parameters =
                 {
