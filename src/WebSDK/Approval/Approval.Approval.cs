@@ -84,6 +84,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
 			try
 			{
 				conn.Open();
+				tran = conn.BeginTransaction();
 
 				FileStream file = null;
 				// An empty path means no new image is uploaded. The signature row is still
@@ -98,10 +99,13 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
 
 				if ( file != null )
 					StoreImageData( conn, tran, ( byte[] )pointer, file );
+
+				tran.Commit();
 			}
 			catch ( SqlException )
 			{
 				if ( tran != null ) tran.Rollback();
+				throw;
 			}
 			finally
 			{
