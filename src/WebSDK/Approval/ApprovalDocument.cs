@@ -379,10 +379,12 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
 						{
 							Guid apfId = (Guid)dr["apf_id"];
 							// An inline file whose id no longer appears in the content is queued
-							// for deletion. This adds to the caller's list, so removed must be
-							// non-null here even though it is null-checked later.
+							// for deletion. This adds to the caller's list, or to a new list when
+							// removed is null.
 							if (_content.IndexOf(apfId.ToString()) == -1)
 							{
+								if (removed == null)
+									removed = new List<Attachment>();
 								removed.Add(new Attachment(apfId));
 							}
 						}
@@ -466,6 +468,8 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
 							Guid apfId = (Guid)dr["apf_id"];
 							if (_content.IndexOf(apfId.ToString()) == -1)
 							{
+								if (removed == null)
+									removed = new List<Attachment>();
 								removed.Add(new Attachment(apfId));
 							}
 						}
