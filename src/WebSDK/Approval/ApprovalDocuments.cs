@@ -392,6 +392,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
             {
                 if (tran != null)
                     tran.Rollback();
+                throw;
             }
             finally
             {
@@ -480,6 +481,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
             {
                 if (tran != null)
                     tran.Rollback();
+                throw;
             }
             finally
             {
@@ -659,6 +661,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
             {
                 if (tran != null)
                     tran.Rollback();
+                throw;
             }
             finally
             {
@@ -670,6 +673,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
         {
             string trgFile = GlobalConfig.FileGroup.GetDataFilePath(fgId, fileId);
             bool isLoop = true;
+            bool dirCreated = false;
 
             while (isLoop)
             {
@@ -680,9 +684,12 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
                 }
                 catch (System.IO.DirectoryNotFoundException)
                 {
+                    if (dirCreated)
+                        throw;
                     try
                     {
                         System.IO.Directory.CreateDirectory(GlobalConfig.FileGroup.GetDataFileFolder(fgId, fileId));
+                        dirCreated = true;
                     }
                     catch (Exception e)
                     {
