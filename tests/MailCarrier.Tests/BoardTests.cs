@@ -59,6 +59,7 @@ namespace TORVINIA.MailCarrier.Tests
 			int total;
 
 			Assert.Equal(new[] { _general, _qna }, boards.ShareBoards.Select(b => b.ID));
+			Assert.Equal(new[] { _general }, boards.ShareGeneralBoards.Select(b => b.ID));
 			Assert.Equal(new[] { _general }, new UserBoard(_kim).ShareGeneralBoards.Select(b => b.ID));
 			Assert.Equal(new[] { _qna }, new UserBoard(_kim).SubscribedBoards.Select(b => b.ID));
 			Board qna = boards.ShareBoards[1];

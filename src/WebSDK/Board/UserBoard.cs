@@ -31,9 +31,8 @@ namespace TORVINIA.MailCarrier.WebSDK.Board
     {
       get
       {
-        // LoadBoards runs only once per instance. After the first call, whichever property was
-        // read first fixes the cached list, so ShareBoards and ShareGeneralBoards return the same
-        // array.
+        // LoadBoards reloads when the requested board type differs from the cached one, so
+        // ShareBoards and ShareGeneralBoards each return their own list.
         LoadBoards(null);
 
         return _shareBoardArray;
@@ -354,7 +353,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Board
 
     private void LoadBoards(Board.BoardType? boardType)
     {
-      if (!this._loaded)
+      if (!this._loaded || this._loadedBoardType != boardType)
       {
         using (SqlConnection cn = new SqlConnection(GlobalConfig.ConnString))
         {
@@ -468,6 +467,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Board
           // _loaded is set before the unread counts are applied. If the unread query throws, later
           // reads return boards that were never given unread counts.
           this._loaded = true;
+          this._loadedBoardType = boardType;
 
           if (this._unreadCount)
           {
@@ -499,6 +499,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Board
     private Board[] _subscribeBoardArray;
 
     private bool _loaded = false;
+    private Board.BoardType? _loadedBoardType = null;
     private bool _unreadCount = false;
   }
 }
