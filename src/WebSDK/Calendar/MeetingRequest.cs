@@ -15,8 +15,8 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
     public class MeetingRequest
     {
 		/// <summary>
-		/// This header is the content type of the alternate part. The method inside it is always
-		/// REQUEST, even when the calendar body itself carries CANCEL.
+		/// This header is the content type of the alternate part. The method inside it is
+		/// REQUEST; cancel mails replace it with CANCEL to match the calendar body.
 		/// </summary>
 		private const string ICS_CNTTYPE = "Content-Type: text/calendar;\r\n\tcharset=utf-8;method=REQUEST;\r\n\tname=\"meeting.ics\"\r\n";
 
@@ -121,7 +121,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
             StringWriter sw = new StringWriter();
             ical.SaveFile(sw);
             nmsg.AlterTextBody = sw.ToString();
-			nmsg.AlterTextContentType = ICS_CNTTYPE;
+			nmsg.AlterTextContentType = ICS_CNTTYPE.Replace("method=REQUEST", "method=CANCEL");
 
             nmsg.Send(true, "", _domainUserId, "", false);
         }
@@ -187,7 +187,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
             StringWriter sw = new StringWriter();
             ical.SaveFile(sw);
             nmsg.AlterTextBody = sw.ToString();
-			nmsg.AlterTextContentType = ICS_CNTTYPE;
+			nmsg.AlterTextContentType = ICS_CNTTYPE.Replace("method=REQUEST", "method=CANCEL");
 
             nmsg.Send(true, "", _domainUserId, "", false);
         }
