@@ -44,6 +44,7 @@ namespace TORVINIA.MailCarrier.Tests
 				Assert.Equal("meeting.ics", part.FileName);
 				ICal ical = new ICal();
 				Assert.True(ical.LoadFile(Path.Combine(dir, part.SaveFileName), false));
+				Assert.Contains("method=" + ical.Method + ";", File.ReadAllText(GlobalConfig.FileGroup.GetMsgFilePath(msg[0], msg[1])));
 				return ical;
 			}
 			throw new Xunit.Sdk.XunitException("no queued mail to " + to + ": " + subject);
@@ -150,6 +151,15 @@ namespace TORVINIA.MailCarrier.Tests
 			organizers = new Appointment(meeting.ID);
 			organizers.Load();
 			Assert.Equal(Attendee.AttendeeStatus.Decline, organizers.Attendees[0].Status);
+
+			meeting.Subject = "Planning " + tag;
+			meeting.Attendees.Add(new Attendee("kim@" + tag + ".test", "Kim", Attendee.AttendeeType.Required, Attendee.AttendeeStatus.ResponseUnknown));
+			Assert.True(MeetingRequest.GetiCalendarFromAppointment(meeting, "REQUEST").SaveFile(ics));
+			received = new ICal();
+			Assert.True(received.LoadFile(ics, false));
+			response.DeclineReply(received);
+			reply = QueuedCalendar(annEmail, CalendarText.MeetingDecline + ": " + meeting.Subject, out mail);
+			Assert.Equal(new[] { iAttendee.iPartStat.Declined, iAttendee.iPartStat.NeedAction }, new[] { reply.Attendees[0].PartStat, reply.Attendees[1].PartStat });
 		}
 	}
 }

@@ -244,7 +244,10 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
 
             foreach (iAttendee attendee in ical.Attendees)
             {
-                attendee.PartStat = accepted ? iAttendee.iPartStat.Accepted : iAttendee.iPartStat.Tentitive;
+                if (attendee.Email.ToLower() == _domainUserEmail.ToLower())
+                {
+                    attendee.PartStat = accepted ? iAttendee.iPartStat.Accepted : iAttendee.iPartStat.Tentitive;
+                }
             }
 
             System.IO.StringWriter sw = new System.IO.StringWriter();
@@ -277,7 +280,10 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
 
             foreach (iAttendee attendee in ical.Attendees)
             {
-                attendee.PartStat = iAttendee.iPartStat.Declined;
+                if (attendee.Email.ToLower() == _domainUserEmail.ToLower())
+                {
+                    attendee.PartStat = iAttendee.iPartStat.Declined;
+                }
             }
 
             System.IO.StringWriter sw = new System.IO.StringWriter();
@@ -383,7 +389,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
             return text;
         }
 
-        const string ICS_CNTTYPE = "Content-Type: text/calendar;\r\n\tcharset=utf-8;method=REQUEST;\r\n\tname=\"meeting.ics\"\r\n";
+        const string ICS_CNTTYPE = "Content-Type: text/calendar;\r\n\tcharset=utf-8;method=REPLY;\r\n\tname=\"meeting.ics\"\r\n";
         Guid _domainUserId;
         string _domainUserName;
         string _domainUserEmail;
