@@ -172,6 +172,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
                         RemoveFolder(conn, tran, this.ID);
                     }
                     tran.Commit();
+                    tran = null;
 
                     if (this.ID == rootFolderId)
                     {
@@ -184,6 +185,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
                     {
                         tran.Rollback();
                     }
+                    throw;
                 }
                 finally
                 {
@@ -322,6 +324,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
                 {
                     tran.Rollback();
                 }
+                id = System.Guid.Empty;
             }
             finally
             {
@@ -376,6 +379,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
                 {
                     tran.Rollback();
                 }
+                throw;
             }
             finally
             {
