@@ -227,6 +227,8 @@ namespace TORVINIA.MailCarrier.Tests
 			Contact kim = ContactData.Person("Kim Minsu", "kim@example.test", "Acme");
 			kim.LastName = "Kim";
 			kim.HomePhone = "02-555-0100";
+			kim.HomeFax = "02-555-0199";
+			kim.HomeWebpage = "kim.example.test";
 			kim.Memo = "met at the fair";
 			kim.Birthday = new DateTime(1980, 4, 12);
 			Guid id = ContactData.Add(root, kim), lee = ContactData.Add(root, ContactData.Person("Lee", "lee@example.test"));
@@ -239,8 +241,8 @@ namespace TORVINIA.MailCarrier.Tests
 			c.Update("");
 			c = new Contact(id);
 			c.Load();
-			Assert.Equal(new object[] { "NewCo", "minsu@example.test", "kim@example.test", "02-555-0100", "met at the fair" },
-				new object[] { c.JobCompany, c.Email2, c.Email, c.HomePhone, c.Memo });
+			Assert.Equal(new object[] { "NewCo", "minsu@example.test", "kim@example.test", "02-555-0100", "02-555-0199", "kim.example.test", "met at the fair" },
+				new object[] { c.JobCompany, c.Email2, c.Email, c.HomePhone, c.HomeFax, c.HomeWebpage, c.Memo });
 
 			byte[] picture = Enumerable.Range(0, 40000).Select(i => (byte)(i * 7)).ToArray();	// three UPDATETEXT chunks
 			string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");

@@ -120,8 +120,8 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
 					DataRow row = ds.Tables[0].Rows[0];
 
 					// The direct (string) casts assume these columns are never DBNull. Only
-					// email2, email3 and birthday are null-checked, so a NULL in any other column
-					// throws InvalidCastException.
+					// email2, email3, birthday and memo are null-checked, so a NULL in any other
+					// column throws InvalidCastException.
 					_type = (ContactType)row["ct_type"];
 					_firstName = (string)row["ct_firstname"];
 					_lastName = (string)row["ct_lastname"];
@@ -159,7 +159,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
 					if(!McspUtil.IsNull(row["ct_birthday"]))
 						_birthday = (DateTime)row["ct_birthday"];
 
-					_memo = (string)row["ct_memo"];
+					_memo = McspUtil.IsNull(row["ct_memo"]) ? null : (string)row["ct_memo"];
 					// A picture counts as present only when its length is above 1 byte. This
 					// matches the ms.Length > 1 test in GetImage, so a stored one-byte value is
 					// treated as no image.
@@ -353,8 +353,8 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
 					fileStream = new FileStream(imageFile, FileMode.Open);
 
 				// Email2, email3 and birthday go out as SQL NULL when absent, so clearing them in
-				// the database is possible. Home fax, home webpage and job office are not taken
-				// from the fields; they are always written as "".
+				// the database is possible. Job office is not taken from its field; it is always
+				// written as "".
 				SqlString strMemo = (_memo == null) ? SqlString.Null : _memo;
 				// The parameter order is fixed by the stored procedure: _title is passed both in
 				// the title slot and in the later slot next to department. Reordering any argument
@@ -376,9 +376,9 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
 					_homeState,
 					_homeCountry,
 					_homePhone,
-					"",
+					_homeFax,
 					_homeMobile,
-					"",
+					_homeWebpage,
 					_jobStreet,
 					_jobCity,
 					_jobZipcode,
@@ -410,6 +410,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
 			catch(SqlException)
 			{
 				if(tran != null) tran.Rollback();
+				throw;
 			}
 			finally
 			{
@@ -503,6 +504,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
 			catch(SqlException)
 			{
 				if(tran != null) tran.Rollback();
+				throw;
 			}
 			finally
 			{
