@@ -73,7 +73,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
 			WriteField(contact.Email3, true);
 			WriteField(contact.Birthday.HasValue ? contact.Birthday.Value.ToShortDateString() : "", true);
 			// The last column gets no trailing comma. A null Memo, possible after Load or
-			// ImportFromVCard, makes WriteField throw.
+			// ImportFromVCard, is written as an empty field.
 			WriteField(contact.Memo, false);
 			_sw.WriteLine();
 		}
@@ -82,7 +82,10 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
 		{
 			// A field is quoted when it holds a comma, a newline or a quote, and inner quotes are
 			// doubled. For example, a"b becomes "a""b". A lone '\r' is not quoted, and a null
-			// value throws.
+			// value is written as an empty field.
+			if(value == null)
+				value = "";
+
 			bool containsQuote = (value.IndexOf('"') >= 0);
 
 			if(value.IndexOf(',') >= 0 || value.IndexOf('\n') >= 0 || containsQuote)
