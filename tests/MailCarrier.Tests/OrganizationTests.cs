@@ -96,6 +96,7 @@ namespace TORVINIA.MailCarrier.Tests
 
 			OrganizationPart sales = new OrganizationPart(_sales);
 			sales.Load();
+			sales.Load();
 			Assert.Equal("Sales[ Kim, Ann Director](East[]())", Chart(sales));
 			Assert.Equal(_sales, sales.Parts[0].Parent.ID);
 			Assert.Equal(Organization.RsAccessFlag.Admin, Organization.GetAccessFlag(_ann, _orId));

@@ -69,6 +69,9 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
         /// </summary>
         public void Load()
         {
+            _parts.Clear();
+            _members.Clear();
+
             using (SqlConnection conn = new SqlConnection(GlobalConfig.ConnString))
             {
                 DataSet ds;
@@ -427,6 +430,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
                 {
                     if (tran != null)
                         tran.Rollback();
+                    throw;
                 }
             }
         }
