@@ -172,6 +172,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Filebox
                 {
                     tran.Rollback();
                 }
+                throw;
             }
             finally
             {
