@@ -95,7 +95,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Mail {
 									}
 									break;
 								case MailRule.OperatorType.NotContain:
-									if(trg.IndexOf(rule.Keyword, StringComparison.OrdinalIgnoreCase) == -1) {
+									if(targets.TrueForAll(delegate(string t) { return t.IndexOf(rule.Keyword, StringComparison.OrdinalIgnoreCase) == -1; })) {
 										matched = true;
 									}
 									break;
