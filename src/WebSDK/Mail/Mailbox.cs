@@ -155,6 +155,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Mail {
 				if(tran != null) {
 					tran.Rollback();
 				}
+				throw;
 			}
 			finally {
 				conn.Close();
