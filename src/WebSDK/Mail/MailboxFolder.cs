@@ -247,6 +247,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Mail
 				{
 					tran.Rollback();
 				}
+				throw;
 			}
 			finally 
 			{
@@ -299,6 +300,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Mail
 					{
 						tran.Rollback();
 					}
+					throw;
 				}
 				finally 
 				{
