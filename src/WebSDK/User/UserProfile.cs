@@ -149,9 +149,6 @@ namespace TORVINIA.MailCarrier.WebSDK.User
                         conn.Open();
                         Mcsp.McUserWebProfileUpdate(conn, null, _userId, xmldoc.OuterXml, profileVer);
                     }
-                    catch(System.InvalidOperationException)
-                    {
-                    }
                     finally 
                     {
                         conn.Close();
