@@ -53,7 +53,7 @@ namespace TORVINIA.MailCarrier.AuxLib
                     var addr = item2.Split(new Char[] { '/' });
                     if (addr.Length == 2)
                     {
-                        AddIp(addr[0].Trim(), addr[1].Trim());
+                        AddIp(addr[0].Trim(), IpFilter2.MaskOf(addr[1].Trim()));
                     }
                 }
                 else

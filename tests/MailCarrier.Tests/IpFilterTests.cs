@@ -5,7 +5,7 @@ namespace TORVINIA.MailCarrier.Tests
 {
 	public class IpFilterTests
 	{
-		private const string List = " 10.0.0.7;192.168.1.0/255.255.255.0 ;; 10.1.0.250~10.1.1.5";
+		private const string List = " 10.0.0.7;192.168.1.0/255.255.255.0 ;; 10.1.0.250~10.1.1.5; 172.16.0.0/12";
 
 		[Theory]
 		[InlineData("10.0.0.7", false)]
@@ -18,6 +18,8 @@ namespace TORVINIA.MailCarrier.Tests
 		[InlineData("192.168.2.1", true)]
 		[InlineData("10.1.0.249", true)]
 		[InlineData("10.1.1.6", true)]
+		[InlineData("172.31.255.255", false)]
+		[InlineData("172.32.0.0", true)]
 		public void IpFilter2DeniesListedAddressesMasksAndRanges(string ip, bool pass)
 		{
 			Assert.Equal(pass, new IpFilter2(List).Pass(ip));
@@ -30,6 +32,9 @@ namespace TORVINIA.MailCarrier.Tests
 		[InlineData("10.0.0.8", true)]
 		[InlineData("192.168.2.1", true)]
 		[InlineData("10.1.1.0", true)]
+		[InlineData("172.31.255.255", false)]
+		[InlineData("172.32.0.0", true)]
+		[InlineData("::ffff:10.0.0.7", false)]
 		public void IpFilterDeniesListedAddressesAndMasksAndSkipsRanges(string ip, bool pass)
 		{
 			Assert.Equal(pass, new IpFilter(List).Pass(ip));
