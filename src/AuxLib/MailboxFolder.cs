@@ -16,7 +16,7 @@ namespace TORVINIA.MailCarrier.AuxLib
 
         /// <summary>
         /// Creates a user-defined mailbox (type 2, order 100) granted to its owner. After a
-        /// SqlException it returns the id from an insert that was rolled back, or Empty.
+        /// SqlException it returns Empty.
         /// </summary>
         public Guid CreateMailbox(Guid domainUserId, string folderName)
         {
@@ -43,6 +43,7 @@ namespace TORVINIA.MailCarrier.AuxLib
                 {
                     tran.Rollback();
                 }
+                folderId = Guid.Empty;
             }
             finally
             {
