@@ -345,8 +345,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
 
 		/// <summary>
 		/// Saves the document and applies attachment changes in one transaction. SqlException is
-		/// rolled back and swallowed, so callers get no signal that the save failed; other
-		/// exceptions propagate.
+		/// rolled back and rethrown; other exceptions propagate.
 		/// </summary>
 		public void Update(List<Attachment> added, List<Attachment> removed)
 		{
@@ -432,6 +431,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Approval
 			{
 				if (objTran != null)
 					objTran.Rollback();
+				throw;
 			}
 			finally
 			{
