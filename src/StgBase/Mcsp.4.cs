@@ -34,6 +34,11 @@ namespace TORVINIA.MailCarrier.StgBase
 			com.Parameters["@Path"].Value = path;
 			com.Parameters["@Weight"].Value = weight;
 
+			if (tran != null)
+			{
+				com.Transaction = tran;
+			}
+
 			com.ExecuteNonQuery();
 		}
 
