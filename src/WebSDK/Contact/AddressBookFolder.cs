@@ -427,7 +427,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Contact
                     contact.JobCompany = (string)dr["ct_job_company"];
                     contact.JobDepartment = (string)dr["ct_job_department"];
                     contact.JobOffice = (string)dr["ct_job_office"];
-                    contact.Memo = (string)dr["ct_memo"];
+                    contact.Memo = McspUtil.IsNull(dr["ct_memo"]) ? null : (string)dr["ct_memo"];
                     if (!McspUtil.IsNull(dr["ct_birthday"]))
                         contact.Birthday = (DateTime)dr["ct_birthday"];
                     contact.ExistImage = ((int)dr["imglen"] > 1);
