@@ -364,6 +364,7 @@ namespace TORVINIA.MailCarrier.AuxLib
 
             fgId = _fileGroup.GetMsgFileGroupId();
             destEmlPath = _fileGroup.GetMsgFilePath(fgId, msgId);
+            bool dirCreated = false;
 
             while (true)
             {
@@ -372,11 +373,12 @@ namespace TORVINIA.MailCarrier.AuxLib
                     File.Copy(srcEmlPath, destEmlPath, overwrite);
                     returnVal = true;
                 }
-                catch (DirectoryNotFoundException)
+                catch (DirectoryNotFoundException) when (!dirCreated)
                 {
                     try
                     {
                         Directory.CreateDirectory(_fileGroup.GetMsgFileFolder(fgId, msgId));
+                        dirCreated = true;
                         continue;
                     }
                     catch

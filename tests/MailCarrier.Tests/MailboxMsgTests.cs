@@ -104,6 +104,11 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal((int)Mcsp.SenderQueueFlag.None, TestData.Scalar("SELECT sq_flag FROM dbo.McSmtpsMsgQueue WHERE sq_msgid = @p0", plain));
 			Assert.Equal("kim@example.test", TestData.Scalar("SELECT sr_to FROM dbo.McSmtpsMsgReserve WHERE sr_msgid = @p0", reserved));
 			Assert.True(File.Exists(_groups.GetMsgFilePath(TestData.MsgGroup, plain)));
+
+			string nowhere = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "queued.eml");
+			var missing = System.Threading.Tasks.Task.Run(() => store.SendToSmtpSender(Guid.NewGuid(), nowhere, Guid.NewGuid(), "park@example.test", "kim@example.test", "", DateTime.Now));
+			Assert.True(missing.Wait(10000), "the copy of a file in a missing folder did not end");
+			Assert.False(missing.Result);
 		}
 
 		[Fact]
