@@ -156,7 +156,7 @@ LANGUAGE sql STABLE AS $$
   GROUP BY r.resourceId;
 $$;
 
----- Boards (B1)
+---- Boards
 
 CREATE FUNCTION dbo.McRsBoardSelectByUser(userid uuid)
 RETURNS TABLE (resourceId uuid, b_name text, b_resourceType integer, b_boardType integer, b_usedSize bigint,
@@ -302,7 +302,7 @@ BEGIN
   RETURN id;
 END $$;
 
----- Board attachments (B3), comment notices (B4)
+---- Board attachments, comment notices
 
 CREATE FUNCTION dbo.McBoardFileSelectById(id uuid) RETURNS SETOF dbo.McBoardFile
 LANGUAGE sql STABLE AS $$
@@ -310,7 +310,7 @@ LANGUAGE sql STABLE AS $$
 $$;
 
 
----- Fileboxes (F1), the import folder (M4)
+---- Fileboxes, the import folder
 
 CREATE FUNCTION dbo.McRsFileboxSelectByUser(userId uuid)
 RETURNS TABLE (resourceId uuid, fb_owner_id uuid, fb_name text, fb_desc text, fb_usedSize bigint, fb_fileNum integer,

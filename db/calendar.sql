@@ -106,7 +106,7 @@ CREATE TABLE dbo.McHoliday (
   h_culture text NOT NULL
 );
 
----- Calendars, rights, working hours (CA1)
+---- Calendars, rights, working hours
 
 -- The calendars the user has rights on, own ones included (UserMcCalendar splits them by owner).
 CREATE FUNCTION dbo.McRsCalendarSelectByUser(userId uuid)
@@ -140,7 +140,7 @@ LANGUAGE sql AS $$
     dc_work_end = EXCLUDED.dc_work_end;
 $$;
 
----- Appointments (CA2)
+---- Appointments
 
 -- With enableActiveSync = 1 the insert is also an ActiveSync event: an added appointment, or,
 -- for an exception row, a change of its series.
@@ -284,7 +284,7 @@ LANGUAGE sql AS $$
     UNION SELECT cr_id FROM dbo.McCalendarRecur2 WHERE cr_uid = uid);
 $$;
 
----- Meetings by UID (CA6)
+---- Meetings by UID
 
 -- The user's own appointments (kind 1) and series (kind 2) of the meeting.
 CREATE FUNCTION dbo.McCalendarSelectByUid(userId uuid, uid text) RETURNS TABLE (kind integer, id uuid)
@@ -304,7 +304,7 @@ LANGUAGE sql STABLE AS $$
   SELECT cr_id FROM dbo.McCalendarRecur2 WHERE cr_uid = uid;
 $$;
 
----- Recurring series (CA3, CA4)
+---- Recurring series
 
 CREATE FUNCTION dbo.McCalendarRecur2Insert(enableActiveSync integer, cId uuid, recurId uuid,
     recurType integer, beginTime timestamp, endTime timestamp, subject text, place text, memo text,
@@ -379,7 +379,7 @@ BEGIN
   END IF;
 END $$;
 
----- Holidays (CA8)
+---- Holidays
 
 CREATE FUNCTION dbo.McHolidaySelectByCulture(domainId uuid, culture text) RETURNS SETOF dbo.McHoliday
 LANGUAGE sql STABLE AS $$

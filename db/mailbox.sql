@@ -41,7 +41,7 @@ END $$;
 CREATE TRIGGER McMailboxMsgRecount AFTER INSERT OR DELETE OR UPDATE OF md_id, mm_new, mm_size ON dbo.McMailboxMsg
   FOR EACH ROW EXECUTE FUNCTION dbo.McMailboxMsgRecount();
 
----- Mailboxes (M1)
+---- Mailboxes
 
 -- The mailboxes the user has rights on, his own and the shared ones (Mail.UserMailbox).
 CREATE FUNCTION dbo.McRsMailboxSelectByUser(userId uuid)
@@ -64,7 +64,7 @@ LANGUAGE sql STABLE AS $$
   SELECT coalesce((SELECT r.accessFlag FROM dbo.McResourceRightsOfUser(userId) r WHERE r.resourceId = resId), 0);
 $$;
 
----- Folders (M2)
+---- Folders
 
 CREATE FUNCTION dbo.McMailboxFolderSelectById(id uuid) RETURNS SETOF dbo.McMailboxFolder
 LANGUAGE sql STABLE AS $$
@@ -119,7 +119,7 @@ LANGUAGE sql STABLE AS $$
   ORDER BY mm_rsTime DESC;
 $$;
 
----- Paged and searched message lists (M2, M3)
+---- Paged and searched message lists
 
 -- The T-SQL condition MailboxFolder builds, for PostgreSQL: its LIKE patterns are taken without
 -- case (as SQL Server's collation does), with McspUtil.GetKeyword4Like's [%] [_] [[] escapes and
@@ -201,7 +201,7 @@ LANGUAGE sql STABLE AS $$
   FROM dbo.McMailboxMsgPN c WHERE c.pn_owner_id = ownerId AND c.pn_mm_id = msgId;
 $$;
 
----- Sent-mail rules (U9): McUserFilter2 is made in user.sql, loaded after this file.
+---- Sent-mail rules: McUserFilter2 is made in user.sql, loaded after this file.
 
 CREATE FUNCTION dbo.McUserFilter2SelectOnlyUseByUser(userId uuid)
 RETURNS TABLE (uf_id uuid, uf_name text, uf_use boolean, uf_target integer, uf_keyword text, uf_condition integer,

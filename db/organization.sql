@@ -85,7 +85,7 @@ END $$;
 CREATE TRIGGER McRsAddressBookRootFolder AFTER INSERT ON dbo.McRsAddressBook
   FOR EACH ROW EXECUTE FUNCTION dbo.McRsAddressBookRootFolder();
 
----- Address books and folders (K1, K2)
+---- Address books and folders
 
 -- The address books the user has rights on (his own and shared ones), with his rights.
 CREATE FUNCTION dbo.McRsAddressBookSelectByUser(userId uuid)
@@ -145,7 +145,7 @@ LANGUAGE sql AS $$
   DELETE FROM dbo.McRsAddressBook WHERE ab_id = id;
 $$;
 
----- Contacts and contact groups (K2, K3, K5, K6)
+---- Contacts and contact groups
 
 CREATE FUNCTION dbo.McAddressBookContactSelectByFolderId(folderId uuid) RETURNS SETOF dbo.McAddressBookContact
 LANGUAGE sql STABLE AS $$
@@ -259,7 +259,7 @@ LANGUAGE sql AS $$
   DELETE FROM dbo.McAddressBookContactGroup WHERE cg_id = groupid AND ct_id = contactId;
 $$;
 
----- Favourites (K7)
+---- Favourites
 
 CREATE FUNCTION dbo.McAddressBookFavoriteSelect(userId uuid, contactId uuid) RETURNS SETOF dbo.McAddressBookFavorite
 LANGUAGE sql STABLE AS $$
@@ -282,7 +282,7 @@ LANGUAGE sql AS $$
   DELETE FROM dbo.McAddressBookFavorite WHERE du_id = userId AND ct_id = contactId;
 $$;
 
----- Name cards (K8)
+---- Name cards
 
 CREATE FUNCTION dbo.McDomainNameCardSelectById(id uuid) RETURNS SETOF dbo.McDomainNameCard
 LANGUAGE sql STABLE AS $$
@@ -299,7 +299,7 @@ LANGUAGE sql AS $$
   DELETE FROM dbo.McUserNameCard WHERE un_id = id;
 $$;
 
----- Organisations (K1, K9-K12)
+---- Organisations
 
 -- The organisations the user has rights on, with his rights.
 CREATE FUNCTION dbo.McRsOrganizationSelectByUser(userId uuid)

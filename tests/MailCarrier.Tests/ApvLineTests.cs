@@ -35,7 +35,7 @@ namespace TORVINIA.MailCarrier.Tests
 		}
 	}
 
-	/// <summary>Approval lines (ApvLineManager, AP5) and the approval labels (AP11).</summary>
+	/// <summary>Approval lines (ApvLineManager) and the approval labels.</summary>
 	public class ApvLineTests
 	{
 		internal static string Person(string name, string department, object duid, Rights type)

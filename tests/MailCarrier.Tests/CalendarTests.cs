@@ -21,7 +21,6 @@ namespace TORVINIA.MailCarrier.Tests
 			return string.Join(" | ", apps.Select(a => a.BeginTime.ToString("MM-dd HH:mm") + " " + a.Subject));
 		}
 
-		// CA1
 		[Fact]
 		public void UserCalendarsSplitOwnAndSharedCalendarsAndTheDomainHasWorkingHours()
 		{
@@ -53,7 +52,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(1080, end);
 		}
 
-		// CA2, CA3: the adding calls stand behind the licence check
+		// the adding calls stand behind the licence check
 		[Fact]
 		public void AddingAppointmentsIsRefusedWithoutALicenceKey()
 		{
@@ -70,7 +69,6 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Empty(calendar.GetAllRecurrentAppointments());
 		}
 
-		// CA2
 		[Fact]
 		public void AMeetingLoadsUpdatesItsCopiesAndOnRemoveCancelsThem()
 		{
@@ -134,7 +132,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(Appointment.MeetingStatusType.MeetingIsCanceledAndReceived, bobs.MeetingStatus);
 		}
 
-		// CA2 below the licence check: Convert adds through the internal AddAppointment, which copies a
+		// below the licence check: Convert adds through the internal AddAppointment, which copies a
 		// meeting into the calendar of each attendee that is a user here (found by McDomainUserSelectByUser)
 		[Fact]
 		public void AMeetingAddedBelowTheLicenceCheckIsCopiedToInternalAttendees()
@@ -170,7 +168,6 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal("", CalendarData.SyncEvents(bobCal, copy.ID));
 		}
 
-		// CA3
 		[Fact]
 		public void ConvertingToASeriesAndBackKeepsTheIdAndExceptionsFollowTheRule()
 		{
@@ -233,7 +230,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal("1/2 2/2 1/1", CalendarData.SyncEvents(cal, series.ID));
 		}
 
-		// CA3: cancelling the copies of a series
+		// cancelling the copies of a series
 		[Fact]
 		public void RemovingAMeetingSeriesCancelsTheAttendeeCopies()
 		{
@@ -263,7 +260,6 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(Appointment.MeetingStatusType.MeetingIsCanceledAndReceived, bobs.MeetingStatus);
 		}
 
-		// CA4
 		[Fact]
 		public void GetAppointmentsExpandsEverySeriesKindAndAppliesTheExceptions()
 		{
@@ -297,7 +293,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(new DateTime(2030, 3, 12, 15, 0, 0), occurrence.EndTime);
 		}
 
-		// CA4 rules: where a series ends
+		// where a series ends
 		[Theory]
 		[InlineData(RType.EveryDay, 2, 0, 1, 0, 0, 3, "2030-01-07 | 2030-01-09 | 2030-01-11")]
 		[InlineData(RType.EveryWeek, 1, 0x2 | 0x8, 1, 0, 0, 2, "2030-01-07 | 2030-01-09 | 2030-01-14 | 2030-01-16")]	// weeks, not days
@@ -317,7 +313,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(expected, string.Join(" | ", apps.Where(a => a.Subject == series.Subject).Select(a => a.BeginTime.ToString("yyyy-MM-dd"))));
 		}
 
-		// CA4 rules: edges of the range and of the month, exceptions outside the range
+		// edges of the range and of the month, exceptions outside the range
 		[Fact]
 		public void ExpansionClampsMonthEndsKeepsOverlapsAndHidesMovedOccurrences()
 		{
@@ -342,7 +338,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal("05-31 23:00 night", List(calendar.GetAppointments(new DateTime(2030, 5, 31, 22, 0, 0), new DateTime(2030, 6, 3))));
 		}
 
-		// CA3 rules: what ValidRecurrence says
+		// what ValidRecurrence says
 		[Theory]
 		[InlineData(RType.EveryDay, 1, 0x2, 24 * 60, null, "")]
 		[InlineData(RType.EveryDay, 1, 0x2, 24 * 60 + 1, null, "RecurError06")]

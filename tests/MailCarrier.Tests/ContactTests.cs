@@ -74,7 +74,7 @@ namespace TORVINIA.MailCarrier.Tests
 	}
 
 	/// <summary>Address books, folders, contacts, groups, CSV import/export and favourites
-	/// (WebSDK.Contact, K1-K3, K5-K7).</summary>
+	/// (WebSDK.Contact).</summary>
 	public class ContactTests
 	{
 		private static readonly Lazy<Guid> Lists = new Lazy<Guid>(() =>
@@ -87,7 +87,6 @@ namespace TORVINIA.MailCarrier.Tests
 			return user;
 		});
 
-		// K1
 		[Fact]
 		public void UserAddressBookListsOwnAndSharedBooksAndOrganisationsAndSearchesThemAll()
 		{
@@ -123,7 +122,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal("Kim Minsu", ContactData.Names(new UserAddressBook(bob).SearchAll("", "example", "", "", "", "")));
 		}
 
-		// K2, K5: the adding calls stand behind the licence check
+		// the adding calls stand behind the licence check
 		[Fact]
 		public void AddingFoldersContactsGroupsAndImportsIsRefusedWithoutALicenceKey()
 		{
@@ -141,7 +140,6 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Empty(new UserAddressBook(mia).MyAddressBooks[0].RootFolder.SubFolders);
 		}
 
-		// K2
 		[Fact]
 		public void FoldersAreListedRenamedSearchedAndRemovedAndTheOwnBooksRootStays()
 		{
@@ -219,7 +217,6 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(expected, ContactData.Names(new Favorites(Lists.Value).GetContacts(filter, sort)));
 		}
 
-		// K3
 		[Fact]
 		public void AContactLoadsUpdatesMergesMovesKeepsAPictureAndGroupsAndIsRemoved()
 		{
@@ -271,7 +268,6 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Null(new Contact(id).GetImage());
 		}
 
-		// K5
 		[Fact]
 		public void OutlookCsvFilesWithKoreanOrEnglishHeadersImport()
 		{
@@ -313,7 +309,6 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(7, new AddressBookFolder(folder).GetContacts().Length);
 		}
 
-		// K6
 		[Fact]
 		public void AnExportedFolderImportsBackToTheSameContacts()
 		{
@@ -344,7 +339,6 @@ namespace TORVINIA.MailCarrier.Tests
 				new object[] { back.DisplayName, back.FirstName, back.LastName, back.Email2, back.JobCompany, back.JobDepartment, back.Title, back.HomeStreet, back.HomeCity, back.Memo, back.Birthday });
 		}
 
-		// K7
 		[Fact]
 		public void FavouritesAreAddedListedCheckedAndRemoved()
 		{

@@ -9,7 +9,6 @@ namespace TORVINIA.MailCarrier.Tests
 {
 	public class HolidayTests
 	{
-		// CA8
 		[Fact]
 		public void SolarLunarAndOneYearHolidaysOfTheDomainAndCulture()
 		{

@@ -38,7 +38,6 @@ namespace TORVINIA.MailCarrier.Tests
 			return string.Join(" | ", ical.Attendees.Select(a => a.Name + " <" + a.Email + "> " + a.Role + " " + a.PartStat));
 		}
 
-		// CA7
 		[Fact]
 		public void LoadFileReadsAnInvitationAndSaveFileWritesItBack()
 		{
@@ -85,7 +84,7 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(6, again.Recurrence.Occurrences);
 		}
 
-		// CA7 rules: every recurrence kind survives SaveFile and LoadFile; UNTIL when there is no COUNT
+		// every recurrence kind survives SaveFile and LoadFile; UNTIL when there is no COUNT
 		[Theory]
 		[InlineData(ICal.iRecurrenceType.Daily, 3, 0, 1, 1, 1)]
 		[InlineData(ICal.iRecurrenceType.Monthly, 1, 0, 1, 1, 31)]
@@ -114,7 +113,7 @@ namespace TORVINIA.MailCarrier.Tests
 				new object[] { r.Type, r.Interval, r.DayOfWeek, r.WeekOfMonth, r.MonthOfYear, r.DayOfMonth, r.Until });
 		}
 
-		// CA7 rules: a file that is not a well-formed calendar is refused
+		// a file that is not a well-formed calendar is refused
 		[Theory]
 		[InlineData("BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nSUMMARY:open\r\nEND:VCALENDAR\r\n")]
 		[InlineData("BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nSUMMARY no colon\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n")]

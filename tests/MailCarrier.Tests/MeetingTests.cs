@@ -50,7 +50,6 @@ namespace TORVINIA.MailCarrier.Tests
 			throw new Xunit.Sdk.XunitException("no queued mail to " + to + ": " + subject);
 		}
 
-		// CA5
 		[Fact]
 		public void RequestAndCancelMailsCarryTheMeetingAsICalendar()
 		{
@@ -104,7 +103,6 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(series.EndTime, weekly.DtEnd);
 		}
 
-		// CA6
 		[Fact]
 		public void DecliningAReceivedMeetingDropsTheCopyTellsTheOrganizerAndAcceptingNeedsALicence()
 		{

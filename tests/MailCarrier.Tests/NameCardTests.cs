@@ -10,8 +10,8 @@ using Xunit;
 
 namespace TORVINIA.MailCarrier.Tests
 {
-	/// <summary>A contact's vCard (AuxNet.AuxVCardNet through Contact, K4) and name cards drawn with
-	/// System.Drawing (libgdiplus under Mono, K8).</summary>
+	/// <summary>A contact's vCard (AuxNet.AuxVCardNet through Contact) and name cards drawn with
+	/// System.Drawing (libgdiplus under Mono).</summary>
 	public class NameCardTests
 	{
 		private static string TempFile(string ext)
@@ -27,7 +27,6 @@ namespace TORVINIA.MailCarrier.Tests
 				c.JobDepartment, c.Birthday };
 		}
 
-		// K4
 		[Fact]
 		public void AContactGoesToAVCardAndBackAndAVCardOfAnotherProgramImports()
 		{
@@ -84,7 +83,6 @@ namespace TORVINIA.MailCarrier.Tests
 			return Enumerable.Range(x, width).Sum(i => Enumerable.Range(y, height).Count(j => image.GetPixel(i, j).GetBrightness() < 0.5f));
 		}
 
-		// K8
 		[Fact]
 		public void ANameCardIsDrawnOnTheDomainsLayoutWithItsVCardAndAStoredCardLoadsAndIsRemoved()
 		{

@@ -11,7 +11,7 @@ using NodeType = TORVINIA.MailCarrier.StgBase.Mcsp.OrgzNodeType;
 
 namespace TORVINIA.MailCarrier.Tests
 {
-	/// <summary>The organisation chart (WebSDK.Contact.Organization, K9-K12) of a new domain "Acme":
+	/// <summary>The organisation chart (WebSDK.Contact.Organization) of a new domain "Acme":
 	/// titles Director and Staff; parts Dev (view order 1) with member carl and the external Partner, Sales
 	/// (2) with ann (Director) and its part East with bob (Staff). No SDK call makes a chart's first rows,
 	/// so they are stored with SQL.</summary>
@@ -74,7 +74,6 @@ namespace TORVINIA.MailCarrier.Tests
 			return path;
 		}
 
-		// K9
 		[Fact]
 		public void TheChartLoadsItsPartsMembersAndParentsAndGivesAccessFlags()
 		{
@@ -103,7 +102,6 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(Organization.RsAccessFlag.None, Organization.GetAccessFlag(_bob, _orId));
 		}
 
-		// K10
 		[Fact]
 		public void TheChartExportsItsMembersOneRowEachWithThePartPath()
 		{
@@ -114,7 +112,6 @@ namespace TORVINIA.MailCarrier.Tests
 				File.ReadAllLines(csv, Encoding.UTF8));
 		}
 
-		// K11
 		[Fact]
 		public void UpdatingFromCsvRenamesMovesAddsAndDropsMembersAsTheFileSays()
 		{
@@ -127,7 +124,6 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(22, TestData.Scalar("SELECT ag_type FROM dbo.McAccessGroup WHERE ag_id = @p0 AND dm_id = @p1", qa, _domainId));
 		}
 
-		// K12
 		[Fact]
 		public void RebuildingTheAccessGroupsPutsEachMemberInItsPartsGroupsAndDropsTheRest()
 		{
