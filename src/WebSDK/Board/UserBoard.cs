@@ -383,7 +383,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Board
                   (Board.BoardFlag)dr["b_flag"],
                   McspUtil.IsNull(dr["b_foldername"], ""));
 
-                boardList.Add((Board)board);
+                boardList.Add(board);
               }
             }
             else
@@ -408,7 +408,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Board
                     (Board.BoardFlag)dr["b_flag"],
                     McspUtil.IsNull(dr["b_foldername"], ""));
 
-                  boardList.Add((Board)board);
+                  boardList.Add(board);
                 }
               }
             }
@@ -432,7 +432,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Board
                   (Board.BoardFlag)dr["b_flag"],                  
                   "");
 
-                boardList.Add((Board)board);
+                boardList.Add(board);
               }
             }
             else
@@ -457,7 +457,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Board
                     (Board.BoardFlag)dr["b_flag"],
                     "");
 
-                  boardList.Add((Board)board);
+                  boardList.Add(board);
                 }
               }
             }
