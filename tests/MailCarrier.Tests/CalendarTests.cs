@@ -250,6 +250,16 @@ namespace TORVINIA.MailCarrier.Tests
 			exception.ExceptionStartTime = Monday;
 			CalendarData.Store(annCal, exception);
 
+			// the organizer's change reaches the copy, which stays an attendee's copy
+			RecurrentAppointment organizer = new RecurrentAppointment(series.ID);
+			Assert.True(organizer.Load());
+			organizer.Place = "Room 5";
+			organizer.Update();
+			RecurrentAppointment updated = new RecurrentAppointment(copy.ID);
+			Assert.True(updated.Load());
+			Assert.Equal("Room 5", updated.Place);
+			Assert.False(updated.IsOriginMeetingRequest);
+
 			Assert.True(new RecurrentAppointment(series.ID).Remove());
 			Assert.False(new RecurrentAppointment(series.ID).Load());
 			Assert.False(new Appointment(exception.ID).Load());

@@ -551,7 +551,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
                                 
                                 // A null memo leaves the memo as stored on the organizer's series.
                                 copiedRecur.Memo = (_memo == null) ? origin.Memo : _memo;
-                                copiedRecur.Type = this._appType;
+                                copiedRecur.Type = this._appType & ~Appointment.AppointmentType.MeetingRequest;
                                 copiedRecur.AlertMinute = this._alertMinute;
                                 // All copies keep the organizer's UID, and each one is marked as a
                                 // received meeting.
