@@ -84,6 +84,16 @@ namespace TORVINIA.MailCarrier.Tests
 			Assert.Equal(6, again.Recurrence.Occurrences);
 		}
 
+		// a weekly rule without BYDAY repeats on the start's weekday (Monday 6 May 2030)
+		[Fact]
+		public void AWeeklyRuleWithoutByDayTakesTheStartsWeekday()
+		{
+			ICal ical = new ICal();
+			Assert.True(ical.LoadFile(Write(Invitation.Replace("BYDAY=MO,WE;", "")), false));
+			Assert.Equal(ICal.iRecurrenceType.Weekly, ical.Recurrence.Type);
+			Assert.Equal(0x2, ical.Recurrence.DayOfWeek);
+		}
+
 		// every recurrence kind survives SaveFile and LoadFile; UNTIL when there is no COUNT
 		[Theory]
 		[InlineData(ICal.iRecurrenceType.Daily, 3, 0, 1, 1, 1)]

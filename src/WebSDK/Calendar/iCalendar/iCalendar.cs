@@ -802,7 +802,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar.iCalendar
 							_recurrence.DayOfWeek = GetDayOfWeek(GetStrValue(xRule, "byday").ToUpper());
 							if (_recurrence.DayOfWeek == 0)
 							{
-								_recurrence.DayOfWeek = (int)_dtstart.ToLocalTime().DayOfWeek;
+								_recurrence.DayOfWeek = 1 << (int)_dtstart.ToLocalTime().DayOfWeek;
 							}
 							break;
 						case "MONTHLY":
