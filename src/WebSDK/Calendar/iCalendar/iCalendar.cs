@@ -355,9 +355,9 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar.iCalendar
 			tw.WriteLine("BEGIN:VALARM");
 			tw.WriteLine("ACTION:DISPLAY");
 			tw.WriteLine("DESCRIPTION:REMINDER");
-			// The alarm is an absolute time: start minus the reminder. For example, start 10:00
-			// with 15 minutes gives 09:45.
-			WriteTimeZ(tw, "TRIGGER;VALUE=DATE-TIME", _dtstart.AddMinutes(-_reminder));
+			// The alarm is an absolute time in UTC: start minus the reminder. For example, start
+			// 10:00 with 15 minutes gives 09:45, converted to UTC as DTSTAMP is.
+			WriteTimeZ(tw, "TRIGGER;VALUE=DATE-TIME", _dtstart.AddMinutes(-_reminder).ToUniversalTime());
 			tw.WriteLine("END:VALARM");
 
 			tw.WriteLine("END:VEVENT");
@@ -900,7 +900,7 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar.iCalendar
 								// An absolute trigger turns into the gap to the start. For
 								// example, start 10:00 and trigger 09:30 give 30. A trigger at or
 								// after the start leaves _reminder unchanged.
-								TimeSpan ts = _dtstart - dt;
+								TimeSpan ts = _dtstart.ToUniversalTime() - dt;
 								if (ts.TotalMinutes > 0)
 									_reminder = (int) ts.TotalMinutes;
 							}
