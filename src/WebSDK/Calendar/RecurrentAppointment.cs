@@ -353,15 +353,15 @@ namespace TORVINIA.MailCarrier.WebSDK.Calendar
         internal void Load(DataRow row, SqlConnection loadAttendeeConn)
         {
             // These columns are cast directly, so a NULL in any of them throws
-            // InvalidCastException. The nullable columns below go through McspUtil.IsNull with a
-            // default.
+            // InvalidCastException. The memo and the nullable columns below go through
+            // McspUtil.IsNull with a default.
             this._calendarId = (Guid)row["c_id"];
             this._id = (Guid)row["cr_id"];
             this._recurType = (RecurrentType)row["cr_type"];
             this._begin = (DateTime)row["cr_begin"];
             this._end = (DateTime)row["cr_end"];
             this._subject = (string)row["cr_subject"];
-            this._memo = (string)row["cr_memo"];
+            this._memo = McspUtil.IsNull(row["cr_memo"], "");
             this._place = (string)row["cr_place"];
             this._appType = (Appointment.AppointmentType)row["cr_flag"];
             this._alertMinute = (int)row["cr_alertminute"];
